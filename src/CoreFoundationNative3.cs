@@ -1,0 +1,14 @@
+using UnityEngine;
+using System;
+using System.Runtime.InteropServices;
+
+internal static class CoreFoundationNative3 {
+    /// <summary>
+    /// The UUID is built from bytes in order byte0 to byte15. The returned constant UUID is never
+    /// released by the caller.
+    /// </summary>
+    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", CallingConvention = CallingConvention.Cdecl)]
+    [Rewired.CustomObfuscation(rename = false)]
+    public static extern IntPtr CFUUIDGetConstantUUIDWithBytes(IntPtr alloc, byte byte0, byte byte1, byte byte2, byte byte3, byte byte4, byte byte5, byte byte6, byte byte7, byte byte8, byte byte9, byte byte10, byte byte11, byte byte12,
+ byte byte13, byte byte14, byte byte15);
+}

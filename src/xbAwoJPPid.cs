@@ -1,0 +1,293 @@
+using System;
+
+internal static class DebugLogger {
+    /// <summary>
+    /// The Conditional attribute removes every call site, including the argument expressions,
+    /// unless OSXDEBUG is defined where the caller is compiled. Side effects inside the arguments
+    /// therefore never run in normal builds.
+    /// </summary>
+    [System.Diagnostics.Conditional("OSXDEBUG")]
+    public static void DebugLog(System.Object message) {
+        // A null message is replaced with an empty string, so only the "[OSXDEBUG] " prefix is
+        // logged. Concatenation would give the same text without this step.
+        if (message == null) {
+            message = (string.Empty);
+        }
+
+        // Passing true as the second argument applies to all three methods, so changing it here
+        // means changing it in DebugWarn and DebugError as well.
+        Rewired.Logger.Log(("[OSXDEBUG] " + message), (true));
+    }
+
+    [System.Diagnostics.Conditional("OSXDEBUG")]
+    public static void DebugWarn(object message) {
+        if (message == (null)) {
+            message = (string.Empty);
+        }
+
+        Rewired.Logger.LogWarning(("[OSXDEBUG] " + message), (true));
+    }
+
+    [System.Diagnostics.Conditional("OSXDEBUG")]
+    public static void DebugError(object message) {
+        if (message == (null)) {
+            message = (string.Empty);
+        }
+
+        Rewired.Logger.LogError(("[OSXDEBUG] " + message), (true));
+    }
+}
+internal static class NativeConstants {
+    public const uint MaxUInt = 0xffffffffu;
+    public const uint Value100 = 100u;
+    public const uint Value10000 = 10000u;
+    public const uint Value1000000 = 1000000u;
+    public const uint Value2 = 2u;
+    public const uint Value0 = 0u;
+    public const uint Value4 = 4u;
+    public const uint Value8 = 8u;
+    public const uint Value12 = 12u;
+    public const uint Value16 = 16u;
+    public const uint Value20 = 20u;
+    public const uint Value48 = 48u;
+    public const uint Value49 = 49u;
+    public const uint Value50 = 50u;
+    public const uint Value51 = 51u;
+    public const uint Value52 = 52u;
+    public const uint Value53 = 53u;
+    public const uint Value54 = 54u;
+    public const uint Value55 = 55u;
+    public const uint Value56 = 56u;
+    public const uint Value57 = 57u;
+    public const uint Value58 = 58u;
+    public const uint Value59 = 59u;
+    public const uint Value60 = 60u;
+    public const uint Value61 = 61u;
+    public const uint Value62 = 62u;
+    public const uint Value63 = 63u;
+    public const uint Value64 = 64u;
+    public const uint Value65 = 65u;
+    public const uint Value66 = 66u;
+    public const uint Value67 = 67u;
+    public const uint Value68 = 68u;
+    public const uint Value69 = 69u;
+    public const uint Value70 = 70u;
+    public const uint Value71 = 71u;
+    public const uint Value72 = 72u;
+    public const uint Value73 = 73u;
+    public const uint Value74 = 74u;
+    public const uint Value75 = 75u;
+    public const uint Value76 = 76u;
+    public const uint Value77 = 77u;
+    public const uint Value78 = 78u;
+    public const uint Value79 = 79u;
+    public const int IntValue0 = 0;
+    public const int IntValue1 = 1;
+    public const int IntValue3 = 3;
+    public const int IntValue4 = 4;
+    public const int IntValue8 = 8;
+    public const int IntValue12 = 12;
+    /// <summary>
+    /// These values are negative because they are 32-bit status codes with the high bit set.
+    /// Compare them as int and never widen them to uint.
+    /// </summary>
+    public const int ErrorCode01 = -2147221164;
+    public const int ErrorCode02 = -2147483645;
+    public const int ErrorCode03 = -2147483644;
+    public const int ErrorCode04 = -2147483640;
+    public const int ErrorCode05 = -2147483646;
+    public const int ErrorCode06 = -2147483647;
+    public const int ErrorCode07 = -2147483638;
+    public const int ErrorCode08 = -2147220991;
+    public const int ErrorCode09 = -2147220990;
+    public const int ErrorCode10 = -2147220989;
+    public const int ErrorCode11 = -2147220988;
+    public const int ErrorCode12 = -2147220986;
+    public const int ErrorCode13 = -2147220984;
+    public const int ErrorCode14 = -2147220983;
+    public const int ErrorCode15 = -2147220736;
+    public const int ErrorCode16 = -2147220735;
+    public const int ErrorCode17 = -2147220734;
+    public const int ErrorCode18 = -2147220733;
+    public const int ErrorCode19 = -2147220732;
+    public const int ErrorCode20 = -2147220731;
+    public const int ErrorCode21 = -2147220730;
+    public const int ErrorCode22 = -2147220729;
+
+    public static IntPtr FactoryUuid01 {
+        get {
+            // The twelve factory UUIDs differ only in the fourth byte, which counts up from 96 to
+            // 107. Keep the other fifteen bytes identical when adding or editing one.
+            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 96, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
+        }
+    }
+
+    public static IntPtr FactoryUuid02 {
+        get {
+            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 97, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
+        }
+    }
+
+    public static IntPtr FactoryUuid03 {
+        get {
+            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 98, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
+        }
+    }
+
+    public static IntPtr FactoryUuid04 {
+        get {
+            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 99, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
+        }
+    }
+
+    public static IntPtr FactoryUuid05 {
+        get {
+            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 100, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
+        }
+    }
+
+    public static IntPtr FactoryUuid06 {
+        get {
+            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 101, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
+        }
+    }
+
+    public static IntPtr FactoryUuid07 {
+        get {
+            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 102, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
+        }
+    }
+
+    public static IntPtr FactoryUuid08 {
+        get {
+            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 103, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
+        }
+    }
+
+    public static IntPtr FactoryUuid09 {
+        get {
+            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 104, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
+        }
+    }
+
+    public static IntPtr FactoryUuid10 {
+        get {
+            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 105, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
+        }
+    }
+
+    public static IntPtr FactoryUuid11 {
+        get {
+            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 106, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
+        }
+    }
+
+    public static IntPtr FactoryUuid12 {
+        get {
+            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 107, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
+        }
+    }
+
+    public static uint GetPrimaryOffset(uint index) {
+        // Worked example: index 0 gives 24, index 1 gives 28, index 3 gives 36. Offsets step in
+        // 4-byte units, and a large index wraps silently because the arithmetic is unchecked uint.
+        return (24 + (index * 4));
+    }
+
+    public static uint GetSecondaryOffset(uint index) {
+        // Same 4-byte stride as the primary offset but starting 8 bytes later, so index 0 gives 32
+        // and index 2 gives 40.
+        return (32 + (index * 4));
+    }
+
+    public static uint GetIndexedCode(uint index) {
+        // Worked example: index 0 gives 48 and index 31 gives 79, which matches the run of Value48
+        // through Value79 above. An index past 31 leaves that named range.
+        return Value48 + index;
+    }
+}
+
+/// <summary>
+/// Field order and types define the layout handed to native code, so members must not be reordered
+/// or retyped. The two IntPtr fields make the total size depend on pointer width.
+/// </summary>
+internal struct IoControlRequest {
+    public uint StructSize;
+    public uint Command;
+    public System.IntPtr InputBuffer;
+    public uint InputBufferSize;
+    public System.IntPtr OutputBuffer;
+    public uint OutputBufferSize;
+
+    /// <summary>
+    /// Labels use the native field names, not the C# names, so the printed output can be compared
+    /// directly against native definitions.
+    /// </summary>
+    public override string ToString() {
+        string result = ("");
+        result += ((("dwSize = ") + (StructSize)) + ("\n"));
+        result += ((("dwCommand = ") + (Command)) + ("\n"));
+        result += ((("lpvInBuffer = ") + (InputBuffer)) + ("\n"));
+        result += ((("cbInBuffer = ") + (InputBufferSize)) + ("\n"));
+        result += ((("lpvOutBuffer = ") + (OutputBuffer)) + ("\n"));
+        // The last line has no trailing newline, unlike the five lines before it.
+        result += (("cbOutBuffer = ") + (OutputBufferSize));
+        return result;
+    }
+}
+
+/// <summary>
+/// Only the name and a mark flag are held, and neither one affects the other.
+/// </summary>
+internal class NamedResource {
+    private string _name;
+    private bool _marked;
+
+    public NamedResource(string name) {
+        _name = name;
+        _marked = false;
+    }
+
+    /// <summary>
+    /// The finalizer calls Release on the garbage collector's finalizer thread, so anything added
+    /// to Release must not rely on other managed objects still being alive.
+    /// </summary>
+    ~NamedResource() {
+        Release();
+    }
+
+    private void Release() {
+    }
+
+    public string Name {
+        get {
+            return (_name);
+        }
+    }
+
+    public bool IsMarked {
+        get {
+            return (_marked);
+        }
+    }
+
+    /// <summary>
+    /// Marking can be set and cleared any number of times, and nothing else in the class reads the
+    /// flag.
+    /// </summary>
+    public void SetMarked(bool marked) {
+        _marked = marked;
+    }
+}
