@@ -160,7 +160,7 @@ internal static class CfDictionaryHelper {
         if (cfValue == IntPtr.Zero) return string.Empty;
 
         // Check if the value is a string
-        if ((int)CoreFoundationNative2.CFGetTypeID(cfValue) != CfString.CFTypeID())
+        if ((int)CoreFoundationNative2.CFGetTypeID(cfValue) != CfString.GetTypeID())
             return string.Empty;
 
         // Null or non-string values give an empty string rather than null.
@@ -179,7 +179,7 @@ internal static class CfDictionaryHelper {
         for(int i = 0; i < array.Length; i++) {
             // Elements are copied as raw pointers; for example, a 3-element array yields indexes
             // 0, 1 and 2.
-            array[i] = CoreFoundationNative2.CFArrayGetValueAtIndex(cfArray, (CFIndex)i);
+            array[i] = CoreFoundationNative2.CFArrayGetValueAtIndex(cfArray, (NativeIndex)i);
         }
         return array;
     }

@@ -23,27 +23,27 @@ internal class ForceFeedbackDevice : ForceFeedbackDeviceBase, IForceFeedbackDevi
 
     public void SetVibration(int actuatorIndex, float value, bool stopDevice) {
         // An out-of-range actuator or a device without force feedback is ignored without error.
-        if(actuatorIndex < 0 || actuatorIndex >= actuatorCount) return;
-        if(!hasFF) return;                                
+        if(actuatorIndex < 0 || actuatorIndex >= Order) return;
+        if(!HasDevice) return;                                
         // With stopDevice set, every actuator is zeroed first so only this actuator keeps a level.
-        if(stopDevice) Array.Clear(_vib, 0, _vib.Length);
-        _vib[actuatorIndex] = MathTools.Clamp01(value);
-        _needsCommit = true;            
+        if(stopDevice) Array.Clear(valueBuffer, 0, valueBuffer.Length);
+        valueBuffer[actuatorIndex] = MathTools.Clamp01(value);
+        needsCommit = true;            
     }
 
     public void StopVibration() {
-        if(!hasFF) return;
-        if(actuatorCount == 0) return;
+        if(!HasDevice) return;
+        if(Order == 0) return;
         
-        Array.Clear(_vib, 0, _vib.Length);
+        Array.Clear(valueBuffer, 0, valueBuffer.Length);
         StopEffect();
         ReleaseFFDeviceWithEffect();
     }
     
     private void InitFFWithEffect() {
 
-        if(!hasFF) return;
-        if(actuatorCount == 0) return;
+        if(!HasDevice) return;
+        if(Order == 0) return;
 
         // Any previous effect is unloaded and released first, so only one native effect exists per
         // device.
@@ -52,17 +52,17 @@ internal class ForceFeedbackDevice : ForceFeedbackDeviceBase, IForceFeedbackDevi
         // Create the effect.
         EffectDescriptor axesParam = new EffectDescriptor();
         ConstantForce effect = new ConstantForce();
-        axesParam.length = (uint)Marshal.SizeOf(axesParam);
+        axesParam.Size = (uint)Marshal.SizeOf(axesParam);
         // UInt32.MaxValue means no trigger button, so the effect runs only when started from code.
-        axesParam.triggerButton = UInt32.MaxValue;
+        axesParam.TriggerButton = UInt32.MaxValue;
         // Maps 0..1 to 0..10000, e.g. 0.5 gives 5000; the clamp holds even for out-of-range input.
-        effect.lMagnitude = MathTools.Clamp((int)(_vib[0] * 10000.0f), 0, 10000);
-        // Pinning keeps the struct from moving while the native call reads it through ptrToAxes.
+        effect.Value = MathTools.Clamp((int)(valueBuffer[0] * 10000.0f), 0, 10000);
+        // Pinning keeps the struct from moving while the native call reads it through AxesPointer.
         GCHandle gcHandle = GCHandle.Alloc(effect, GCHandleType.Pinned);
 
-        axesParam.ptrToAxes = gcHandle.AddrOfPinnedObject();
+        axesParam.AxesPointer = gcHandle.AddrOfPinnedObject();
         try {
-            if(ForceFeedbackNative.FFDeviceCreateEffect(_deviceRef, NativeConstants.FactoryUuid01, ref axesParam, ref _effectRef) != ErrorCode.CodeZero || _effectRef == IntPtr.Zero) throw new Exception();
+            if(ForceFeedbackNative.FFDeviceCreateEffect(deviceHandle, NativeConstants.FactoryUuid01, ref axesParam, ref contextHandle) != ErrorCode.CodeZero || contextHandle == IntPtr.Zero) throw new Exception();
         } catch {
             ReleaseFFDeviceWithEffect();
             return;
@@ -74,48 +74,48 @@ internal class ForceFeedbackDevice : ForceFeedbackDeviceBase, IForceFeedbackDevi
         }
         DownloadEffect();
         // The effect must be downloaded to the device before it can start; it plays one iteration.
-        StartEffect(1, EffectStartFlags.None);
+        StartEffect(1, 0);
     }
 
     // Control vibration.
     private bool StartEffect(uint numIterations, EffectStartFlags flags) {
-        if(!hasFF || !hasEffect) return false;
+        if(!HasDevice || !HasContext) return false;
         try {
-            return ForceFeedbackNative.FFEffectStart(_effectRef, numIterations, flags) == ErrorCode.CodeZero;
+            return ForceFeedbackNative.FFEffectStart(contextHandle, numIterations, flags) == ErrorCode.CodeZero;
         } catch {}
         return false;                        
     }
     private bool StopEffect() {
-        if(!hasFF || !hasEffect) return false;
+        if(!HasDevice || !HasContext) return false;
         try {
-            return ForceFeedbackNative.FFEffectStop(_effectRef) == ErrorCode.CodeZero;
+            return ForceFeedbackNative.FFEffectStop(contextHandle) == ErrorCode.CodeZero;
         } catch {}
         return false;           
     }
     private bool UnloadEffect() {
-        if(!hasFF || !hasEffect) return false;
+        if(!HasDevice || !HasContext) return false;
         try {
-            return ForceFeedbackNative.FFEffectUnload(_effectRef) == ErrorCode.CodeZero;
+            return ForceFeedbackNative.FFEffectUnload(contextHandle) == ErrorCode.CodeZero;
         } catch {}
         return false;
     }
     private bool DownloadEffect() {
-        if(!hasFF || !hasEffect) return false;
+        if(!HasDevice || !HasContext) return false;
         try {
-            return ForceFeedbackNative.FFEffectDownload(_effectRef) == ErrorCode.CodeZero;
+            return ForceFeedbackNative.FFEffectDownload(contextHandle) == ErrorCode.CodeZero;
         } catch {}
         return false;
     }      
     private bool ReleaseFFDeviceWithEffect() {
-        if(!hasFF || !hasEffect) return false;
+        if(!HasDevice || !HasContext) return false;
         UnloadEffect();
         try {
-            return ForceFeedbackNative.FFDeviceReleaseEffect(_deviceRef, _effectRef) == ErrorCode.CodeZero;
+            return ForceFeedbackNative.FFDeviceReleaseEffect(deviceHandle, contextHandle) == ErrorCode.CodeZero;
         } catch {}
         finally {
             // The reference is cleared even if release fails, so the effect is never released
             // twice.
-            _effectRef = IntPtr.Zero;
+            contextHandle = IntPtr.Zero;
         }
         return false;
     }

@@ -73,7 +73,7 @@ internal sealed class HidDevice : IDisposable, IControllerDeviceInfo
             // flag lets Dispose release only what was actually retained.
             IoKitService.IOObjectRetain(deviceService);
             _serviceRetained = true;
-            _deviceRef = HidNative.IOHIDDeviceCreate(CoreFoundationNative2.IwAEKNTFFXcbItmrmiRZbDlpyAr, deviceService);
+            _deviceRef = HidNative.IOHIDDeviceCreate(CoreFoundationNative2.kCFAllocatorDefault, deviceService);
             if (_deviceRef == IntPtr.Zero)
             {
                 throw new Exception();
@@ -209,6 +209,11 @@ internal sealed class HidDevice : IDisposable, IControllerDeviceInfo
     }
 
     public int LogicalDeviceIndex
+    {
+        get { return _logicalDeviceIndex; }
+    }
+
+    int IControllerDeviceInfo.DeviceIndex
     {
         get { return _logicalDeviceIndex; }
     }
@@ -377,7 +382,7 @@ internal sealed class HidDevice : IDisposable, IControllerDeviceInfo
 
     public string SerialNumber
     {
-        get { return StringTools.SanitizeDeviceString(CollectionTools.GetDictionaryValueSafe<string>(_properties, "Transport")); }
+        get { return StringTools.SanitizeDeviceString(CollectionTools.GetDictionaryValueSafe<string>(_properties, "SerialNumber")); }
     }
 
     public long LastSeenTime
@@ -672,16 +677,16 @@ internal sealed class HidDevice : IDisposable, IControllerDeviceInfo
             IntPtr elementsArray = HidNative.IOHIDDeviceCopyMatchingElements(_deviceRef, IntPtr.Zero, 0u);
             // The result must be a non-null array of the expected CoreFoundation type before it is
             // read.
-            if (elementsArray == IntPtr.Zero || (int)CoreFoundationNative2.CFGetTypeID(elementsArray) != CoreFoundationTypes.CDBeKLbphYPtgespQrMaVNsjKBx())
+            if (elementsArray == IntPtr.Zero || (int)CoreFoundationNative2.CFGetTypeID(elementsArray) != (int)CoreFoundationNative2.CFArrayGetTypeID())
             {
                 throw new Exception("Error creating all device elements array!");
             }
 
-            CFIndex count = CoreFoundationNative2.CFArrayGetCount(elementsArray);
+            NativeIndex count = CoreFoundationNative2.CFArrayGetCount(elementsArray);
             elementRefs = new IntPtr[(int)count];
             for (int i = 0; i < (int)count; i++)
             {
-                elementRefs[i] = CoreFoundationNative2.CFArrayGetValueAtIndex(elementsArray, (CFIndex)i);
+                elementRefs[i] = CoreFoundationNative2.CFArrayGetValueAtIndex(elementsArray, (NativeIndex)i);
             }
             CoreFoundationNative2.CFRelease(elementsArray);
 
@@ -854,7 +859,7 @@ internal sealed class HidDevice : IDisposable, IControllerDeviceInfo
         }
         try
         {
-            int result = HidNative.IOHIDDeviceSetReport(_deviceRef, HidDictionaryKeys.IoKitStatus.rctTNSuffxODoHuCqJutCnbJZrT, (CFIndex)report.reportId, report.buffer, (CFIndex)report.reportLength);
+            int result = HidNative.IOHIDDeviceSetReport(_deviceRef, HidReportKind.Output, (NativeIndex)report.reportId, report.buffer, (NativeIndex)report.reportLength);
             return result == 0;
         }
         catch
@@ -864,12 +869,12 @@ internal sealed class HidDevice : IDisposable, IControllerDeviceInfo
     }
 
     /// <summary>
-    /// Reads the string stored under "Transport", through the SerialNumber property. Both Bluetooth
-    /// variants map to Bluetooth, and anything else, including an empty value, maps to Unknown.
+    /// Reads the string stored under "Transport". Both Bluetooth variants map to Bluetooth, and
+    /// anything else, including an empty value, maps to Unknown.
     /// </summary>
     private void DetermineConnectionType()
     {
-        string transport = SerialNumber;
+        string transport = StringTools.SanitizeDeviceString(CollectionTools.GetDictionaryValueSafe<string>(_properties, "Transport"));
         if (transport.Equals("USB", StringComparison.OrdinalIgnoreCase))
         {
             _connectionType = DeviceConnectionType.USB;

@@ -246,7 +246,7 @@ internal abstract class HidDevice2 : System.IDisposable, IControllerDeviceInfo, 
     /// </summary>
     public int HardwareId
     {
-        get { return this.HidDevice.HardwareId; }
+        get { return this.HidDevice.HidVendorId; }
     }
 
     /// <summary>
@@ -318,7 +318,7 @@ internal abstract class HidDevice2 : System.IDisposable, IControllerDeviceInfo, 
     /// </summary>
     public ushort ProductId
     {
-        get { return this.HidDevice.ProductId; }
+        get { return (ushort)this.HidDevice.ControllerId; }
     }
 
     /// <summary>
@@ -326,7 +326,7 @@ internal abstract class HidDevice2 : System.IDisposable, IControllerDeviceInfo, 
     /// </summary>
     public ushort VendorId
     {
-        get { return this.HidDevice.VendorId; }
+        get { return (ushort)this.HidDevice.HidVendorId; }
     }
 
     /// <summary>
@@ -344,6 +344,11 @@ internal abstract class HidDevice2 : System.IDisposable, IControllerDeviceInfo, 
     {
         // ArrivalIndex is the device's logical index, not a count of arrivals kept here.
         get { return this.HidDevice.LogicalDeviceIndex; }
+    }
+
+    int IControllerDeviceInfo.DeviceIndex
+    {
+        get { return this.ArrivalIndex; }
     }
 
     #endregion

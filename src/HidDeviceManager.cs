@@ -4,7 +4,7 @@ using Rewired;
 using Rewired.HID;
 using Rewired.HID.Drivers;
 
-internal sealed partial class HidDeviceManager : IDisposable, IElementChangedListener {
+internal sealed partial class HidDeviceManager : IDisposable, IElementChangeListener {
     private HidDevice2[] devices;
     private int dCount;
     private readonly bool useCustomDrivers;
@@ -70,7 +70,7 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangedLis
                     continue;
                 device.Dispose();
             }
-            connectedDevices.Sort(HidDevice2.CompareDevices);
+            connectedDevices.Sort(HidDevice2.Compare);
             SetJoysticks(connectedDevices.ToArray());
 
         } catch (Exception) {
@@ -175,7 +175,7 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangedLis
                 discoveredDevices.RemoveAt(i);
             }
         }
-        list.Sort(HidDevice2.CompareDevices);
+        list.Sort(HidDevice2.Compare);
         return list;
     }
 
@@ -221,6 +221,14 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangedLis
                 deviceInterfaces.Add(new DeviceInterface(devices[index].DeviceId, devices[index].LogicalDeviceIndex));
             }
         }
+    }
+
+    /// <summary>
+    /// Every IOHIDDevice service is visited; GetDeviceInterfaces keeps the logical devices whose
+    /// top-level element has this usage. The matching dictionary is consumed by the lookup.
+    /// </summary>
+    private List<HidDevice> FindDevicesByUsage(uint usagePage, uint usage, bool securityAgentIsDisabled) {
+        return GetDeviceInterfaces(IoKitService.IOServiceMatching("IOHIDDevice"), usagePage, usage, securityAgentIsDisabled);
     }
 
     private List<HidDevice> GetDeviceInterfaces(IntPtr key, uint usagePage, uint usage, bool securityAgentIsDisabled) {
@@ -270,7 +278,7 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangedLis
                 // Only plain devices (Variant 0) are filtered. With the security agent disabled, a
                 // device reporting InternalId 0 is skipped, as are devices on the ignore list.
                 if (securityAgentIsDisabled && deviceInfo.InternalId == 0L) { return; }
-                if (ControllerDeviceFilter.IsDeviceIgnored((ushort)deviceInfo.UsbVendorId, (ushort)deviceInfo.ControllerId)) { return; }
+                if (ControllerDeviceFilter.IsDeviceIgnored((ushort)deviceInfo.HidVendorId, (ushort)deviceInfo.ControllerId)) { return; }
             }
 
             addedInterfaces = new List<HidDevice>();
@@ -318,7 +326,7 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangedLis
         }
         try {
             if (useCustomDrivers) {
-                int driverId = HIDDeviceDriver.FindDriverId(device.UsbVendorId, device.ControllerId);
+                int driverId = HIDDeviceDriver.FindDriverId(device.HidVendorId, device.ControllerId);
                 if (driverId >= 0) {
                     var jHandler = new HidOutputReportHandler(device.SendOutputReport);
                     // The device is switched to custom mode before the driver is built. If a later
@@ -350,7 +358,7 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangedLis
         if (device.Mode != default(HidDevice.OperatingMode)) {
             device.Mode = HidDevice.OperatingMode.Standard;
         }
-        return OsxJoystick.Create(device);
+        return OsxJoystick.TryCreate(device);
     }
 
     private void SetJoysticks(HidDevice2[] connectedDevices) {

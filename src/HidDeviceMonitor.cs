@@ -111,7 +111,7 @@ internal sealed class HidDeviceMonitor : IDisposable {
         _manager = HidNative.IOHIDManagerCreate(CoreFoundationNative2.kCFAllocatorDefault, 0);
 
         do {
-            criterion = CoreFoundationNative2.CFArrayCreateMutable(CoreFoundationNative2.kCFAllocatorDefault, (CFIndex)0, CoreFoundationNative2.kCFTypeArrayCallBacks);
+            criterion = CoreFoundationNative2.CFArrayCreateMutable(CoreFoundationNative2.kCFAllocatorDefault, (NativeIndex)0, CoreFoundationNative2.kCFTypeArrayCallBacks);
             if (criterion == System.IntPtr.Zero) {
                 Logger.LogError("Failed to create array.");
                 break;
@@ -246,7 +246,7 @@ internal sealed class HidDeviceMonitor : IDisposable {
     // MARK: - Unmanaged OS Primitives
 
     static System.IntPtr _CreateDictionary(uint page, uint usage) {
-        var dictionary = CoreFoundationNative2.CFDictionaryCreateMutable(CoreFoundationNative2.kCFAllocatorDefault, (CFIndex)0, CoreFoundationNative2.kCFTypeDictionaryKeyCallBacks, CoreFoundationNative2.kCFTypeDictionaryValueCallBacks);
+        var dictionary = CoreFoundationNative2.CFDictionaryCreateMutable(CoreFoundationNative2.kCFAllocatorDefault, (NativeIndex)0, CoreFoundationNative2.kCFTypeDictionaryKeyCallBacks, CoreFoundationNative2.kCFTypeDictionaryValueCallBacks);
         var nsUsagePage = GCHandle.Alloc(page, GCHandleType.Pinned);
         var nsUsage = GCHandle.Alloc(usage, GCHandleType.Pinned);
         var pageNum = nsUsagePage.AddrOfPinnedObject();

@@ -212,7 +212,7 @@ internal sealed class HidInputReader : IDisposable {
         }
 
         try {
-            HidNative.IOHIDDeviceScheduleWithRunLoop(deviceRef, runLoop, CoreFoundationNative2.uHKPriCLqnQrqgWWhhRQrKSrSFB);
+            HidNative.IOHIDDeviceScheduleWithRunLoop(deviceRef, runLoop, CoreFoundationNative2.kCFRunLoopDefaultMode);
         } catch {
             if(runLoop != IntPtr.Zero) {
                 // Undoes the retain when scheduling fails, because Stop is never reached when
@@ -239,7 +239,7 @@ internal sealed class HidInputReader : IDisposable {
         }
 
         try {
-            HidNative.IOHIDDeviceUnscheduleFromRunLoop(deviceRef, runLoop, CoreFoundationNative2.uHKPriCLqnQrqgWWhhRQrKSrSFB);
+            HidNative.IOHIDDeviceUnscheduleFromRunLoop(deviceRef, runLoop, CoreFoundationNative2.kCFRunLoopDefaultMode);
         } catch {
             return false;
         }
@@ -258,7 +258,7 @@ internal sealed class HidInputReader : IDisposable {
     /// methods.
     /// </summary>
     [Rewired.Utils.Attributes.MonoPInvokeCallback(typeof(HidNative.InputReportCallback))]
-    private static void OnInputReport(IntPtr context, int result, IntPtr sender, HidDictionaryKeys.IoKitStatus type, uint reportId, IntPtr report, CFIndex reportLength) {
+    private static void OnInputReport(IntPtr context, int result, IntPtr sender, HidReportKind type, uint reportId, IntPtr report, NativeIndex reportLength) {
         // Reports that carry an error, are of a non-zero type, are empty or have no data are
         // dropped.
         if(result != 0) {

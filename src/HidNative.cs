@@ -114,7 +114,7 @@ static internal class HidNative
     /// </summary>
     [DllImport(IOKitLibrary)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern void IOHIDDeviceRegisterInputReportCallback(System.IntPtr device, System.IntPtr report, CFIndex reportLength, HidNative.InputReportCallback callback, System.IntPtr context);
+    public static extern void IOHIDDeviceRegisterInputReportCallback(System.IntPtr device, System.IntPtr report, NativeIndex reportLength, HidNative.InputReportCallback callback, System.IntPtr context);
     [DllImport(IOKitLibrary)]
     [Rewired.CustomObfuscation(rename = false)]
     public static extern void IOHIDDeviceSetInputValueMatching(System.IntPtr device, System.IntPtr matching);
@@ -147,16 +147,16 @@ static internal class HidNative
     public static extern int IOHIDDeviceCopyValueMultipleWithCallback(System.IntPtr device, System.IntPtr elements, out System.IntPtr pMultiple, double timeout, HidNative.ValueMultipleCallback callback, System.IntPtr context);
     [DllImport(IOKitLibrary)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern int IOHIDDeviceSetReport(System.IntPtr device, HidDictionaryKeys.IoKitStatus reportType, CFIndex reportID, System.IntPtr report, CFIndex reportLength);
+    public static extern int IOHIDDeviceSetReport(System.IntPtr device, HidReportKind reportType, NativeIndex reportID, System.IntPtr report, NativeIndex reportLength);
     [DllImport(IOKitLibrary)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern int IOHIDDeviceSetReportWithCallback(System.IntPtr device, HidDictionaryKeys.IoKitStatus reportType, CFIndex reportID, System.IntPtr report, CFIndex reportLength, double timeout, HidNative.InputReportCallback callback, System.IntPtr context);
+    public static extern int IOHIDDeviceSetReportWithCallback(System.IntPtr device, HidReportKind reportType, NativeIndex reportID, System.IntPtr report, NativeIndex reportLength, double timeout, HidNative.InputReportCallback callback, System.IntPtr context);
     [DllImport(IOKitLibrary)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern int IOHIDDeviceGetReport(System.IntPtr device, HidDictionaryKeys.IoKitStatus reportType, CFIndex reportID, System.IntPtr report, out CFIndex pReportLength);
+    public static extern int IOHIDDeviceGetReport(System.IntPtr device, HidReportKind reportType, NativeIndex reportID, System.IntPtr report, out NativeIndex pReportLength);
     [DllImport(IOKitLibrary)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern int IOHIDDeviceGetReportWithCallback(System.IntPtr device, HidDictionaryKeys.IoKitStatus reportType, CFIndex reportID, System.IntPtr report, out CFIndex pReportLength, double timeout, HidNative.InputReportCallback callback, System.IntPtr context);
+    public static extern int IOHIDDeviceGetReportWithCallback(System.IntPtr device, HidReportKind reportType, NativeIndex reportID, System.IntPtr report, out NativeIndex pReportLength, double timeout, HidNative.InputReportCallback callback, System.IntPtr context);
 
     [DllImport(IOKitLibrary)]
     [Rewired.CustomObfuscation(rename = false)]
@@ -245,16 +245,16 @@ static internal class HidNative
     public static extern uint IOHIDElementGetUnitExponent(System.IntPtr element);
     [DllImport(IOKitLibrary)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern CFIndex IOHIDElementGetLogicalMin(System.IntPtr element);
+    public static extern NativeIndex IOHIDElementGetLogicalMin(System.IntPtr element);
     [DllImport(IOKitLibrary)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern CFIndex IOHIDElementGetLogicalMax(System.IntPtr element);
+    public static extern NativeIndex IOHIDElementGetLogicalMax(System.IntPtr element);
     [DllImport(IOKitLibrary)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern CFIndex IOHIDElementGetPhysicalMin(System.IntPtr element);
+    public static extern NativeIndex IOHIDElementGetPhysicalMin(System.IntPtr element);
     [DllImport(IOKitLibrary)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern CFIndex IOHIDElementGetPhysicalMax(System.IntPtr element);
+    public static extern NativeIndex IOHIDElementGetPhysicalMax(System.IntPtr element);
     [DllImport(IOKitLibrary)]
     [Rewired.CustomObfuscation(rename = false)]
     public static extern System.IntPtr IOHIDElementGetProperty(System.IntPtr element, System.IntPtr key);
@@ -305,7 +305,7 @@ static internal class HidNative
     public static extern NativeIndex IOHIDQueueGetTypeID();
     [DllImport(IOKitLibrary)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern System.IntPtr IOHIDQueueCreate(System.IntPtr allocator, System.IntPtr device, CFIndex depth, uint options);
+    public static extern System.IntPtr IOHIDQueueCreate(System.IntPtr allocator, System.IntPtr device, NativeIndex depth, uint options);
     [DllImport(IOKitLibrary)]
     [Rewired.CustomObfuscation(rename = false)]
     public static extern void IOHIDQueueRegisterValueAvailableCallback(System.IntPtr queue, System.IntPtr callback, System.IntPtr context);
@@ -339,13 +339,13 @@ static internal class HidNative
 
     [DllImport(IOKitLibrary)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern CFIndex IOHIDValueGetIntegerValue(System.IntPtr value);
+    public static extern NativeIndex IOHIDValueGetIntegerValue(System.IntPtr value);
     [DllImport(IOKitLibrary)]
     [Rewired.CustomObfuscation(rename = false)]
     public static extern System.IntPtr IOHIDValueGetElement(System.IntPtr value);
     [DllImport(IOKitLibrary)]
     [Rewired.CustomObfuscation(rename = false)]
-    public static extern CFIndex IOHIDValueGetLength(System.IntPtr value);
+    public static extern NativeIndex IOHIDValueGetLength(System.IntPtr value);
     /// <summary>
     /// The pointer refers into the value object and is valid only while that value is retained.
     /// </summary>
@@ -365,7 +365,7 @@ static internal class HidNative
     public delegate void InputValueCallback(System.IntPtr context, int result, System.IntPtr sender, System.IntPtr value);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    public delegate void InputReportCallback(System.IntPtr context, int result, System.IntPtr sender, HidDictionaryKeys.IoKitStatus type, uint reportID, System.IntPtr report, CFIndex reportLength);
+    public delegate void InputReportCallback(System.IntPtr context, int result, System.IntPtr sender, HidReportKind type, uint reportID, System.IntPtr report, NativeIndex reportLength);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate void ValueMultipleCallback(System.IntPtr context, int result, System.IntPtr sender, System.IntPtr multiple);
@@ -446,7 +446,7 @@ static internal class HidNative
         // BitConverter writes in machine byte order, the same order in which CFNumberCreate reads
         // the buffer.
         System.Runtime.InteropServices.Marshal.Copy(System.BitConverter.GetBytes(value), 0, buffer, 4);
-        System.IntPtr number = CoreFoundationNative2.CFNumberCreate(CoreFoundationNative2.IwAEKNTFFXcbItmrmiRZbDlpyAr, (System.IntPtr) CoreFoundationNative2.kCFNumberSInt32Type, buffer);
+        System.IntPtr number = CoreFoundationNative2.CFNumberCreate(CoreFoundationNative2.kCFAllocatorDefault, (System.IntPtr) CoreFoundationNative2.kCFNumberSInt32Type, buffer);
         System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
         if (System.IntPtr.Zero != number)
         {
@@ -464,7 +464,7 @@ static internal class HidNative
     {
         System.IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(8);
         System.Runtime.InteropServices.Marshal.Copy(System.BitConverter.GetBytes(value), 0, buffer, 8);
-        System.IntPtr number = CoreFoundationNative2.CFNumberCreate(CoreFoundationNative2.IwAEKNTFFXcbItmrmiRZbDlpyAr, (System.IntPtr) CoreFoundationNative2.kCFNumberSInt64Type, buffer);
+        System.IntPtr number = CoreFoundationNative2.CFNumberCreate(CoreFoundationNative2.kCFAllocatorDefault, (System.IntPtr) CoreFoundationNative2.kCFNumberSInt64Type, buffer);
         System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
         if (System.IntPtr.Zero != number)
         {
@@ -484,14 +484,14 @@ static internal class HidNative
         CfString key = new CfString(QueueRefKeyName);
         if (HidDeviceMonitor.Is64Bit)
         {
-            SetDeviceLongProperty(device, key.bTrdwtFbhvJTMzURjVCgEuDrRoQ, (long) queueRef);
+            SetDeviceLongProperty(device, (System.IntPtr) key, (long) queueRef);
         }
         else
         {
             // On the 32-bit path the pointer goes through int to uint without overflow checks.
             // SetDeviceUIntProperty then stores the same bits as SInt32, so 0x80000000 is kept as
             // -2147483648.
-            SetDeviceUIntProperty(device, key.bTrdwtFbhvJTMzURjVCgEuDrRoQ, unchecked((uint) (int) queueRef));
+            SetDeviceUIntProperty(device, (System.IntPtr) key, unchecked((uint) (int) queueRef));
         }
         // Keeps key reachable until the native property calls above have returned, so its string
         // is not finalized while IOKit may still read it.
@@ -525,12 +525,12 @@ static internal class HidNative
         CfString key = new CfString(QueueRefKeyName);
         if (HidDeviceMonitor.Is64Bit)
         {
-            TryGetDeviceLongProperty(device, key.bTrdwtFbhvJTMzURjVCgEuDrRoQ, out value);
+            TryGetDeviceLongProperty(device, (System.IntPtr) key, out value);
         }
         else
         {
             uint shortValue;
-            TryGetDeviceUIntProperty(device, key.bTrdwtFbhvJTMzURjVCgEuDrRoQ, out shortValue);
+            TryGetDeviceUIntProperty(device, (System.IntPtr) key, out shortValue);
             // The uint is widened without sign extension, so a stored -2147483648 read back as
             // 2147483648 becomes 0x80000000 again.
             value = (long) shortValue;

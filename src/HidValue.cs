@@ -15,7 +15,7 @@ internal struct HidValue {
         if (_iohidElementRef == IntPtr.Zero) return;
         IntPtr elementRef = this.Element;
         if (elementRef != IntPtr.Zero) {
-            try { _elementCookie = (uint)HidNative.IOHIDElementGetCookie(elementRef); } catch { }
+            try { _elementCookie = (uint)HidNative.GetElementCookie(elementRef); } catch { }
         }
     }
 

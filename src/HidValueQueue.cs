@@ -47,9 +47,9 @@ internal sealed class HidValueQueue : IDisposable {
         try {
             if (hidDeviceRef == IntPtr.Zero) throw new ArgumentNullException("hidDeviceRef");
 
-            queueRef = HidNative.IOHIDQueueCreate(CoreFoundationNative2.kCFAllocatorDefault, hidDeviceRef, (CFIndex)(int)size, 0u);
+            queueRef = HidNative.IOHIDQueueCreate(CoreFoundationNative2.kCFAllocatorDefault, hidDeviceRef, (NativeIndex)(int)size, 0u);
 
-            if (queueRef != IntPtr.Zero) HidNative.IOHIDDeviceScheduleWithRunLoop(hidDeviceRef, queueRef);
+            if (queueRef != IntPtr.Zero) HidNative.SetDeviceQueueRefProperty(hidDeviceRef, queueRef);
         } catch {
             Logger.LogWarning("Error creating HID queue!");
             Dispose();

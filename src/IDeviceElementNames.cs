@@ -32,7 +32,7 @@ internal sealed class IDeviceElementNames : HidDevice2, IDisposable, IController
 			Initialize();
 			// Subscribe only after Initialize has built the arrays, so OnDeviceUpdated never runs
 			// against null state.
-			hidDevice.InputReportProcessed += new Action(OnDeviceUpdated);
+			hidDevice.InputReceived += new Action(OnDeviceUpdated);
 		} catch {
 			Rewired.Logger.LogWarning("Error creating Custom HID joystick!");
 			Dispose();
@@ -159,13 +159,13 @@ internal sealed class IDeviceElementNames : HidDevice2, IDisposable, IController
 
 	public override int AxisCount {
 		get {
-			return buttonCount;
+			return axisCount;
 		}
 	}
 
 	public override int ButtonCount {
 		get {
-			return axisCount;
+			return buttonCount;
 		}
 	}
 
@@ -188,9 +188,36 @@ internal sealed class IDeviceElementNames : HidDevice2, IDisposable, IController
 	}
 
 	public override void SetVibration(int motorIndex, float motorLevel, bool stopOtherMotors) {
+		HidDevice.Driver.SetVibration(motorIndex, motorLevel, stopOtherMotors);
 	}
 
 	public override void StopVibration() {
+		HidDevice.Driver.StopVibration();
+	}
+
+	public override void UpdateValueOfAllElements() {
+		OnDeviceUpdated();
+	}
+
+	/// <summary>
+	/// The inspector shows this as the axis's live reading, -1 to 1 with two decimals.
+	/// </summary>
+	public string GetAxisName(int index) {
+		return GetAxisValue(index).ToString("0.00");
+	}
+
+	public string GetAxisUsageName(int index) {
+		if (index < 0 || index >= axisCount) {
+			return string.Empty;
+		}
+		return HidUsage.Create(axes[index].UsagePage, axes[index].Usage).UsageName;
+	}
+
+	/// <summary>
+	/// The inspector shows this as the hat's live angle in hundredths of a degree, -1 when centred.
+	/// </summary>
+	public string GetHatName(int index) {
+		return GetHatValue(index).ToString();
 	}
 
 	/// <summary>

@@ -28,7 +28,7 @@ internal sealed class JoystickElementInspector: Rewired.Interfaces.IElementIdent
       Device = joy;
       StickCount = joy.Kind == JoystickKind.StickBased ? (joy as OsxJoystick).StickCount : 0;
       AxisCount = joy.AxisCount;
-      HatCount = joy.HatCount;
+      HatCount = joy.PovCount;
       ButtonCount = joy.ButtonCount;
       InitialAxisCount = AxisCount;
       InitialButtonCount = ButtonCount;
@@ -243,7 +243,7 @@ internal sealed class JoystickElementInspector: Rewired.Interfaces.IElementIdent
     output = output + "Current OSX device " + selectedIndex + ": " + entry.Device.ProductName + "\n";
     output += "(Press + or - to change monitored device id.)\n\n";
     AppendValue("Product Name", entry.Device.ProductName);
-    AppendValue("Manufacturer", entry.Device.Manufacturer);
+    AppendValue("Manufacturer", entry.Device.ManufacturerName);
     AppendValue("Vendor Id", entry.Device.VendorId);
     AppendValue("Product Id", entry.Device.ProductId);
     AppendValue("Serial Number", entry.Device.SerialNumber);
@@ -253,7 +253,7 @@ internal sealed class JoystickElementInspector: Rewired.Interfaces.IElementIdent
     }
     AppendValue("Axis Count", entry.Device.AxisCount);
     AppendValue("Button Count", entry.Device.ButtonCount);
-    AppendValue("Hat Count", entry.Device.HatCount);
+    AppendValue("Hat Count", entry.Device.PovCount);
     output = output + "\n";
 
     if (entry.Device.Kind == JoystickKind.StickBased) {
@@ -276,7 +276,7 @@ internal sealed class JoystickElementInspector: Rewired.Interfaces.IElementIdent
       for (var i = 0; i < entry.Device.AxisCount; i++) {
         AppendValue(" Axis " + i + ":", (entry.Device as IDeviceElementNames).GetAxisName(i) + " (" + (entry.Device as IDeviceElementNames).GetAxisUsageName(i) + ")");
       }
-      for (var i = 0; i < entry.Device.HatCount; i++) {
+      for (var i = 0; i < entry.Device.PovCount; i++) {
         AppendValue(" Hat " + i + ":", (entry.Device as IDeviceElementNames).GetHatName(i));
       }
     }
@@ -327,7 +327,7 @@ internal sealed class JoystickElementInspector: Rewired.Interfaces.IElementIdent
     for (var i = 0; i < devices.Count; i++) {
       var message = "Found joystick! :\n";
       message = message + "ProductName: \"" + devices[i].ProductName + "\"\n";
-      message = message + "Manufacturer: \"" + devices[i].Manufacturer + "\"";
+      message = message + "Manufacturer: \"" + devices[i].ManufacturerName + "\"";
       Rewired.Logger.Log(message);
       joysticks.Add(new JoystickEntry(devices[i]));
     }

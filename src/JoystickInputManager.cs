@@ -648,7 +648,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             if (nativeJoystick == null) {
                 return;
             }
-            if (!nativeJoystick.SupportsVibration) {
+            if (!nativeJoystick.IsConnected) {
                 return;
             }
             nativeJoystick.SetVibration(motorIndex, amount, false);
@@ -661,7 +661,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             if (nativeJoystick == null) {
                 return;
             }
-            if (!nativeJoystick.SupportsVibration) {
+            if (!nativeJoystick.IsConnected) {
                 return;
             }
             nativeJoystick.StopVibration();
@@ -682,12 +682,12 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             buttonCount = joystick.ButtonCount;
             hardwareAxisCount = axisCount;
             hardwareButtonCount = buttonCount;
-            hardwareHatCount = joystick.HatCount;
+            hardwareHatCount = joystick.PovCount;
             // -1 means no id has been assigned yet. AssignJoystickIds uses that value to decide
             // which joysticks still need one.
             _inputManagerId = -1;
             _rewiredId = -1;
-            _systemId = joystick.SystemId;
+            _systemId = joystick.Id;
             this.hardwareIndex = hardwareIndex;
             LoadHardwareMap();
             hardwareGuid = hardwareMap.hardwareMapIdentifier.guid;
@@ -725,7 +725,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
         }
         public bool IsActive {
             get {
-                return !disposed && nativeJoystick != null && nativeJoystick.IsActive;
+                return !disposed && nativeJoystick != null && nativeJoystick.IsEnabled;
             }
         }
         /// <summary>
@@ -1439,22 +1439,22 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             buttonCount = hardwareMap.buttonCount;
         }
         private void FillHardwareInfo(Rewired.BridgedControllerHWInfo info) {
-            info.inputManagerSource = nativeJoystick.InputManagerSource;
+            info.inputManagerSource = nativeJoystick.Source;
             info.inputSource = info.inputManagerSource;
             info.deviceType = Rewired.ControlDeviceType.Joystick;
-            info.hardwareIdentifier = nativeJoystick.HardwareIdentifier;
+            info.hardwareIdentifier = nativeJoystick.Name;
             info.hardwareAxisCount = hardwareAxisCount;
             info.hardwareButtonCount = hardwareButtonCount;
             info.hardwareHatCount = hardwareHatCount;
             info.hw_productName = nativeJoystick.ProductName;
             info.hw_productId = nativeJoystick.ProductId;
-            info.hw_manufacturer = nativeJoystick.Manufacturer;
+            info.hw_manufacturer = nativeJoystick.ManufacturerName;
             info.hw_serialNumber = nativeJoystick.SerialNumber;
             info.hw_vendorId = nativeJoystick.VendorId;
-            info.hw_version = (int)nativeJoystick.Version;
-            info.hw_supportsVibration = nativeJoystick.SupportsVibration;
+            info.hw_version = (int)nativeJoystick.LastSeenTime;
+            info.hw_supportsVibration = nativeJoystick.IsConnected;
             if (nativeJoystick != null) {
-                info.hw_localVibrationMotorCount = nativeJoystick.VibrationMotorCount;
+                info.hw_localVibrationMotorCount = nativeJoystick.ElementCount;
                 return;
             }
             info.hw_localVibrationMotorCount = 0;
@@ -1514,7 +1514,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
                 hardwareAxisValues[b] = elements.GetAxisValue(b);
             }
             for (int f = 0; f < hardwareButtonCount; f++) {
-                buttons[f].SetValue(elements.GetButtonValue(f) ? 1 : 0, 0d, false);
+                buttons[f].SetValue(elements.GetButton(f) ? 1 : 0, 0d, false);
             }
             for (int g = 0; g < hardwareHatValues.Length; g++) {
                 hardwareHatValues[g] = elements.GetHatValue(g);
@@ -1929,12 +1929,12 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
                 record.HardwareButtonCount = joystick.hardwareButtonCount;
                 record.HardwareHatCount = joystick.hardwareHatCount;
                 record.ProductName = joystick.nativeJoystick.ProductName;
-                record.Manufacturer = joystick.nativeJoystick.Manufacturer;
+                record.Manufacturer = joystick.nativeJoystick.ManufacturerName;
                 record.SerialNumber = joystick.nativeJoystick.SerialNumber;
                 record.VendorId = joystick.nativeJoystick.VendorId;
                 record.ProductId = joystick.nativeJoystick.ProductId;
-                record.HardwareVersion = joystick.nativeJoystick.Version;
-                record.PlatformId = joystick.nativeJoystick.PlatformId;
+                record.HardwareVersion = joystick.nativeJoystick.LastSeenTime;
+                record.PlatformId = joystick.nativeJoystick.InternalId;
                 record.ConnectionType = joystick.nativeJoystick.ConnectionType;
                 RemoveDuplicates(joystick.rewiredId, f);
                 return;
@@ -1951,12 +1951,12 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             record.HardwareButtonCount = joystick.hardwareButtonCount;
             record.HardwareHatCount = joystick.hardwareHatCount;
             record.ProductName = joystick.nativeJoystick.ProductName;
-            record.Manufacturer = joystick.nativeJoystick.Manufacturer;
+            record.Manufacturer = joystick.nativeJoystick.ManufacturerName;
             record.SerialNumber = joystick.nativeJoystick.SerialNumber;
             record.VendorId = joystick.nativeJoystick.VendorId;
             record.ProductId = joystick.nativeJoystick.ProductId;
-            record.HardwareVersion = joystick.nativeJoystick.Version;
-            record.PlatformId = joystick.nativeJoystick.PlatformId;
+            record.HardwareVersion = joystick.nativeJoystick.LastSeenTime;
+            record.PlatformId = joystick.nativeJoystick.InternalId;
             record.ConnectionType = joystick.nativeJoystick.ConnectionType;
             list.Add(record);
             RemoveDuplicates(joystick.rewiredId, records.Count - 1);
@@ -2003,7 +2003,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             public int ProductId;
             public long HardwareVersion;
             public long PlatformId;
-            public int ConnectionType;
+            public Rewired.HID.DeviceConnectionType ConnectionType;
             /// <summary>
             /// Equal rewiredIds match right away. Otherwise layout and connection type must agree.
             /// Loose mode also compares the serial number, while Strict mode leaves it out, so
@@ -2038,7 +2038,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
                     if (ProductId != joystick.nativeJoystick.ProductId) {
                         return false;
                     }
-                    if (HardwareVersion != joystick.nativeJoystick.Version) {
+                    if (HardwareVersion != joystick.nativeJoystick.LastSeenTime) {
                         return false;
                     }
                     if (SerialNumber != joystick.nativeJoystick.SerialNumber) {
@@ -2047,7 +2047,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
                     if (ProductName != joystick.nativeJoystick.ProductName) {
                         return false;
                     }
-                    if (Manufacturer != joystick.nativeJoystick.Manufacturer) {
+                    if (Manufacturer != joystick.nativeJoystick.ManufacturerName) {
                         return false;
                     }
                     return true;
@@ -2059,13 +2059,13 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
                     if (ProductId != joystick.nativeJoystick.ProductId) {
                         return false;
                     }
-                    if (HardwareVersion != joystick.nativeJoystick.Version) {
+                    if (HardwareVersion != joystick.nativeJoystick.LastSeenTime) {
                         return false;
                     }
                     if (ProductName != joystick.nativeJoystick.ProductName) {
                         return false;
                     }
-                    if (Manufacturer != joystick.nativeJoystick.Manufacturer) {
+                    if (Manufacturer != joystick.nativeJoystick.ManufacturerName) {
                         return false;
                     }
                     return true;

@@ -233,7 +233,7 @@ internal sealed class OsxJoystick : HidDevice2, System.IDisposable, IControllerD
         var text = HidDevice != null ? HidDevice.DescribeDevice() : string.Empty;
         text += "Stick Count = " + StickCount + "\n";
         for (i = 0; i < sticks.Count; i++) text += "Stick " + i + ":\n" + sticks[i].Describe();
-        text += "Button Count = " + AxisCount + "\n";
+        text += "Button Count = " + ButtonCount + "\n";
         for (i = 0; i < buttons.Count; i++) text += "Button " + i + "\n" + "    usagePage = " + buttons[i].Usage.UsagePage + " (0x" + buttons[i].Usage.UsagePage.ToString("x") + ")\n" + "    usage = " + buttons[i].Usage.UsageId + " (0x" + buttons[i].Usage.UsageId.ToString("x") + ")\n" + "    cookie = " + buttons[i].Cookie + "\n";
         return text;
     }
@@ -302,7 +302,7 @@ internal sealed class OsxJoystick : HidDevice2, System.IDisposable, IControllerD
         }
     }
     public override bool IsButtonPressureSensitive(int index) {
-        if (index < 0 || index >= AxisCount) return false;
+        if (index < 0 || index >= ButtonCount) return false;
         return Buttons[index].IsSpecialUsage;
     }
     /// <summary>
@@ -314,8 +314,8 @@ internal sealed class OsxJoystick : HidDevice2, System.IDisposable, IControllerD
     }
     public override JoystickKind Kind => JoystickKind.StickBased;
     public override Rewired.InputSource Source => Rewired.InputSource.OSX;
-    public override int AxisCount => buttons.Count;
-    public override int ButtonCount {
+    public override int ButtonCount => buttons.Count;
+    public override int AxisCount {
         get {
             int i;
             int count = 0;

@@ -118,84 +118,84 @@ internal static class NativeConstants {
         get {
             // The twelve factory UUIDs differ only in the fourth byte, which counts up from 96 to
             // 107. Keep the other fifteen bytes identical when adding or editing one.
-            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+            return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 96, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
     public static IntPtr FactoryUuid02 {
         get {
-            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+            return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 97, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
     public static IntPtr FactoryUuid03 {
         get {
-            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+            return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 98, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
     public static IntPtr FactoryUuid04 {
         get {
-            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+            return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 99, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
     public static IntPtr FactoryUuid05 {
         get {
-            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+            return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 100, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
     public static IntPtr FactoryUuid06 {
         get {
-            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+            return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 101, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
     public static IntPtr FactoryUuid07 {
         get {
-            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+            return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 102, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
     public static IntPtr FactoryUuid08 {
         get {
-            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+            return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 103, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
     public static IntPtr FactoryUuid09 {
         get {
-            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+            return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 104, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
     public static IntPtr FactoryUuid10 {
         get {
-            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+            return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 105, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
     public static IntPtr FactoryUuid11 {
         get {
-            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+            return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 106, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
     public static IntPtr FactoryUuid12 {
         get {
-            return sHnYZaQhqEcSInpYRiibeFvTdkX.
+            return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 107, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }

@@ -57,7 +57,7 @@ internal static class HidDeviceInfoBuilder
 			elementArray.Add("Usage", usageVal);
 
 			// Adding elementCookie and element reference to allow for faster retrieval later.
-			elementArray.Add("ElementCookie", HidNative.IOHIDElementGetCookie(element).Value);
+			elementArray.Add("ElementCookie", HidNative.GetElementCookie(element).Value);
 			elementArray.Add("ElementRefPtr", element);
 
 			elementArray.Add("Name", CfDictionaryHelper.ReadString(HidNative.IOHIDElementGetName(element)));
@@ -101,7 +101,7 @@ internal static class HidDeviceInfoBuilder
 		nint propVal = HidNative.IOHIDDeviceGetProperty(device, (nint)property);
 		// A property that is present but is not a string is treated the same as a missing one.
 		if(propVal != System.IntPtr.Zero && (int)CoreFoundationNative2.CFGetTypeID(propVal) == CfString.GetTypeID())
-			dictionary.Add(key, CfString.ToManagedString(propVal));
+			dictionary.Add(key, CfString.StringFromCFString(propVal));
 		else if(useEmptyValueOnMissingProperty) 
 			dictionary.Add(key, string.Empty);
 	}
@@ -122,12 +122,12 @@ internal static class HidDeviceInfoBuilder
 
 			if(valLong == 8)
 			{
-				long val = CoreFoundationNative2.CFNumberGetInt64Value(propVal);
+				long val = CoreFoundationNative2.GetInt64FromCFNumber(propVal);
 				dictionary.Add(key, val);
 			}
 			else if(valLong == 4) 
 			{
-				long val = CoreFoundationNative2.CFNumberGetInt32Value(propVal);
+				long val = CoreFoundationNative2.GetInt32FromCFNumber(propVal);
 				dictionary.Add(key, val);
 			}
 			else
