@@ -14,6 +14,7 @@ internal sealed class Host : IDisposable {
     public readonly JoystickInputManager Manager;
     public readonly List<BridgedController> Connected = new List<BridgedController>();
     public readonly List<int> Disconnected = new List<int>();
+    private readonly List<int> plugged = new List<int>();
     private int nextId;
 
     [ModuleInitializer]
@@ -25,6 +26,13 @@ internal sealed class Host : IDisposable {
         Manager.DeviceConnectedEvent += c => Connected.Add(c);
         Manager.DeviceDisconnectedEvent += e => Disconnected.Add(e.joystickId);
         Manager.Initialize();
+    }
+
+    /// <summary>Attaches a stand-in device; Dispose unplugs it again.</summary>
+    public int Plug(int device) {
+        MacFrameworks.Attach(device);
+        if (!plugged.Contains(device)) plugged.Add(device);
+        return device;
     }
 
     public void Frame() {
@@ -39,7 +47,14 @@ internal sealed class Host : IDisposable {
         return data;
     }
 
-    public void Dispose() { Manager.OnDestroy(); }
+    public void Dispose() {
+        foreach (int device in plugged) MacFrameworks.Remove(device);
+        Manager.OnDestroy();
+    }
+
+    public static int Gamepad(string serial = "A1B2", string className = "IOHIDDevice", int motors = 0, int vendorId = 0x045E) {
+        return MacFrameworks.AddGamepad(className, "Test Pad", vendorId, 0x028E, serial, 0x14100000, motors);
+    }
 
     /// <summary>
     /// An OSX map for the stand-in gamepad: axes 0-3 from stick 0 (X, Y, other 0, other 1), buttons
