@@ -111,7 +111,7 @@ namespace Rewired.HID.Drivers {
         public void SetVibration(int motorIndex, float motorLevel, bool stopOtherMotors) {
             if (motorIndex < 0 || motorIndex >= motorLevels.Length) return;
             if (stopOtherMotors) Array.Clear(motorLevels, 0, motorLevels.Length);
-            motorLevels[motorIndex] = Math.Max(0f, Math.Min(1f, motorLevel));
+            motorLevels[motorIndex] = Utils.MathTools.Clamp01(motorLevel);
             SendVibration();
         }
 

@@ -47,19 +47,17 @@ namespace OsxInput.StandIn {
             return device;
         }
 
-        public static List<(uint command, byte[] bytes)> Escapes(int device) {
+        /// <summary>The escape commands that reached the device, each with its input bytes.</summary>
+        public static List<(uint command, byte[] bytes)> Escapes(int device) { return Records(device, false); }
+
+        /// <summary>The output reports that reached the device, by report id.</summary>
+        public static List<byte[]> OutputReports(int device) { return Records(device, true).ConvertAll(r => r.bytes); }
+
+        private static List<(uint code, byte[] bytes)> Records(int device, bool outputReports) {
             var list = new List<(uint, byte[])>();
             var buffer = new byte[64];
-            uint command;
-            for (int n, i = 0; (n = standin_escape(device, i, out command, buffer, buffer.Length)) >= 0; i++) list.Add((command, buffer[..n]));
-            return list;
-        }
-
-        public static List<byte[]> OutputReports(int device) {
-            var list = new List<byte[]>();
-            var buffer = new byte[64];
-            uint reportId;
-            for (int n, i = 0; (n = standin_output_report(device, i, out reportId, buffer, buffer.Length)) >= 0; i++) list.Add(buffer[..n]);
+            uint code;
+            for (int n, i = 0; (n = standin_record(device, outputReports ? 1 : 0, i, out code, buffer, buffer.Length)) >= 0; i++) list.Add((code, buffer[..n]));
             return list;
         }
 
@@ -88,8 +86,7 @@ namespace OsxInput.StandIn {
         [DllImport(Library, EntryPoint = "standin_service")] public static extern uint Service(int device);
         [DllImport(Library, EntryPoint = "standin_set_value")] public static extern void SetValue(int device, uint cookie, long value);
         [DllImport(Library)] private static extern void standin_send_report(int device, uint reportId, byte[] data, long length);
-        [DllImport(Library)] private static extern int standin_escape(int device, int index, out uint command, byte[] bytes, int max);
-        [DllImport(Library)] private static extern int standin_output_report(int device, int index, out uint reportId, byte[] bytes, int max);
+        [DllImport(Library)] private static extern int standin_record(int device, int outputReports, int index, out uint code, byte[] bytes, int max);
         [DllImport(Library)] private static extern int standin_effect(int device, out int magnitude, out int playing, out int created);
         [DllImport(Library)] private static extern void standin_power(out int held, out int created, out int activity);
     }

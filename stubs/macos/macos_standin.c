@@ -904,26 +904,17 @@ void standin_send_report(int deviceId, uint32_t reportId, const uint8_t *data, l
     UNLOCK();
 }
 
-static int readRecord(Record *records, int count, int index, uint32_t *code, uint8_t *bytes, int max) {
-    if (index < 0 || index >= count) return -1;
-    *code = records[index].code;
-    int n = (int)records[index].length < max ? (int)records[index].length : max;
-    memcpy(bytes, records[index].bytes, n);
-    return n;
-}
-
-int standin_escape(int deviceId, int index, uint32_t *command, uint8_t *bytes, int max) {
+/* Reads back escape command index (or, with outputReports set, output report index); -1 past the end. */
+int standin_record(int deviceId, int outputReports, int index, uint32_t *code, uint8_t *bytes, int max) {
     LOCK();
     Dev *d = dev(deviceId);
-    int n = d ? readRecord(d->escapes, d->escapeCount, index, command, bytes, max) : -1;
-    UNLOCK();
-    return n;
-}
-
-int standin_output_report(int deviceId, int index, uint32_t *reportId, uint8_t *bytes, int max) {
-    LOCK();
-    Dev *d = dev(deviceId);
-    int n = d ? readRecord(d->reports, d->reportCount, index, reportId, bytes, max) : -1;
+    Record *records = d ? (outputReports ? d->reports : d->escapes) : NULL;
+    int count = d ? (outputReports ? d->reportCount : d->escapeCount) : 0, n = -1;
+    if (index >= 0 && index < count) {
+        *code = records[index].code;
+        n = (int)records[index].length < max ? (int)records[index].length : max;
+        memcpy(bytes, records[index].bytes, n);
+    }
     UNLOCK();
     return n;
 }
