@@ -84,10 +84,10 @@ internal static class Program {
     }
 
     private static void Frame(string what) {
+        Console.WriteLine("\n== " + what);
         MacFrameworks.RunLoop();
         ReInput.absFrame++;
         manager.Update(UpdateLoopType.Update);
-        Console.WriteLine("\n== " + what);
         foreach (BridgedController c in controllers) {
             var data = new ControllerDataUpdater(c.axisCount, c.buttonCount);
             manager.UpdateControllerData(c.sourceJoystick.inputManagerId, data);
