@@ -84,9 +84,8 @@ internal static class CfDictionaryHelper {
                 throw new Exception("Dictionary key \"" + key.Value + "\" not found!");
             return false;
         }
-        // The first byte at the value address is read and any nonzero byte counts as true. No type
-        // check is made here, unlike ReadBoolean.
-        return Marshal.ReadByte(value) == 0 ? false : true;
+        // The boolean object's value is read. No type check is made here, unlike ReadBoolean.
+        return CoreFoundationNative2.CFBooleanGetValue(value);
     }
 
     public static string GetStringValue(IntPtr cfDict, CfString key, bool required = true) {
@@ -152,7 +151,7 @@ internal static class CfDictionaryHelper {
         if ((int)CoreFoundationNative2.CFGetTypeID(cfValue) != (int)CoreFoundationNative2.CFBooleanGetTypeID())
             return false;
         // Reached only for a confirmed CFBoolean; null or other types give false.
-        return Marshal.ReadByte(cfValue) == 0 ? false : true;
+        return CoreFoundationNative2.CFBooleanGetValue(cfValue);
     }
 
     public static string ReadString(IntPtr cfValue) {

@@ -614,9 +614,10 @@ internal sealed class HidDevice : IDisposable, IControllerDeviceInfo
     }
 
     /// <summary>
-    /// Orders by location, then logical index. For tied relabelled pads, a device with a slot comes
-    /// before one without, and slots compare numerically, so slot 1 comes before slot 2. A device
-    /// that was not relabelled compares equal on a tie.
+    /// Orders by location, then logical index. On a tie, a relabelled pad (with a slot) comes
+    /// before one that was not relabelled, two relabelled pads of different variants order by
+    /// variant, and slots compare numerically, so slot 1 comes before slot 2. Two pads that were
+    /// not relabelled compare equal on a tie.
     /// </summary>
     public static int CompareDevices(HidDevice a, HidDevice b)
     {
@@ -636,13 +637,13 @@ internal sealed class HidDevice : IDisposable, IControllerDeviceInfo
         {
             return -1;
         }
-        if (a.Variant == Choice.None)
+        if (a.Variant == Choice.None && b.Variant == Choice.None)
         {
             return 0;
         }
-        if (a.Variant != b.Variant)
+        if (a.Variant != b.Variant && a.Variant != Choice.None && b.Variant != Choice.None)
         {
-            return -1;
+            return a.Variant.CompareTo(b.Variant);
         }
         if (a.SteamSlot >= 0 && b.SteamSlot < 0)
         {
@@ -905,7 +906,7 @@ internal sealed class HidDevice : IDisposable, IControllerDeviceInfo
         }
         try
         {
-            int result = HidNative.IOHIDDeviceOpen(_deviceRef, 0u);
+            int result = HidNative.IOHIDDeviceOpen(_deviceRef, options);
             if (result != 0)
             {
                 return false;

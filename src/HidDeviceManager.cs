@@ -155,10 +155,11 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangeList
             HidDevice device = discoveredDevices[i];
             if (device == null)
                 continue;
-            // A discovered device whose ClassGuid matches a wrapper from the last refresh reuses
-            // that wrapper. The freshly created HidDevice is disposed so each physical device
-            // keeps a single live wrapper and keeps its listener.
-            int existingIndex = FindDeviceIndex(this.devices, device.ClassGuid);
+            // A discovered device whose ClassGuid and service match a wrapper from the last refresh
+            // reuses that wrapper. The freshly created HidDevice is disposed so each physical device
+            // keeps a single live wrapper and keeps its listener; identical devices, which share a
+            // ClassGuid, are told apart by their service.
+            int existingIndex = FindDeviceIndex(this.devices, device.ClassGuid, device.DeviceId);
             if (existingIndex >= 0) {
                 device.Dispose();
                 discoveredDevices.RemoveAt(i);
@@ -337,8 +338,8 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangeList
                     if (newDevice != null) {
                         var joystick = IDeviceElementNames.Create(device, newDevice, jHandler);
                         if (joystick == null) {
-                            // Throwing here lands in the empty catch, which falls through to the
-                            // standard OsxJoystick path instead of returning null.
+                            // Throwing here lands in the catch, which falls through to the standard
+                            // OsxJoystick path for a joystick and returns null for anything else.
                             throw new Exception();
                         }
                         return joystick;
@@ -351,6 +352,9 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangeList
                 }
             }
         } catch {
+            if (notJoystick) {
+                return null;
+            }
         }
 
         // Any non-default mode, including a Custom mode left by a failed driver setup, is forced
@@ -383,14 +387,14 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangeList
         return -1;
     }
 
-    private int FindDeviceIndex(HidDevice2[] devices, System.Guid productIdentifier) {
+    private int FindDeviceIndex(HidDevice2[] devices, System.Guid productIdentifier, uint deviceId) {
         if (devices != null) {
             int length = devices.Length;
             for (int i = 0; i < length; i++) {
                 var dII = devices[i];
                 if (dII == null)
                     continue;
-                if (dII.ClassGuid == productIdentifier) {
+                if (dII.ClassGuid == productIdentifier && dII.DeviceId == deviceId) {
                     return i;
                 }
             }

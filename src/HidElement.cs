@@ -34,7 +34,7 @@ internal sealed class HidElement {
     public List<HidElement> Children { get { return _children; } }
     public string Name { get { return (string)_propertyDicionary["Name"]; } }
     public bool HasNullState { get { return (bool)_propertyDicionary["HasNullState"]; } }
-    public bool HasPreferredState { get { return (bool)_propertyDicionary["HasNullState"]; } }
+    public bool HasPreferredState { get { return (bool)_propertyDicionary["HasPreferredState"]; } }
     public bool IsArray { get { return (bool)_propertyDicionary["IsArray"]; } }
     public bool IsRelative { get { return (bool)_propertyDicionary["IsRelative"]; } }
     public bool IsWrapping { get { return (bool)_propertyDicionary["IsWrapping"]; } }

@@ -65,7 +65,8 @@ internal sealed class HidInputReader : IDisposable {
     public void Start() {
         // Every step must succeed before the reader counts as running; a failed or throwing step
         // leaves isRunning false, so a later Start retries and reuses any buffer or delegate
-        // already created.
+        // already created. A failed schedule undoes the registration and the resources, since
+        // Stop does nothing for a reader that is not running.
         if(deviceRef == IntPtr.Zero) {
             return;
         }
@@ -84,6 +85,8 @@ internal sealed class HidInputReader : IDisposable {
             }
 
             if(!ScheduleWithRunLoop()) {
+                UnregisterInputReportCallback();
+                ReleaseResources();
                 return;
             }
         } catch(Exception) {

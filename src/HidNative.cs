@@ -531,9 +531,9 @@ static internal class HidNative
         {
             uint shortValue;
             TryGetDeviceUIntProperty(device, (System.IntPtr) key, out shortValue);
-            // The uint is widened without sign extension, so a stored -2147483648 read back as
-            // 2147483648 becomes 0x80000000 again.
-            value = (long) shortValue;
+            // The uint is read back as the signed 32-bit value that was stored, so a pointer at or
+            // above 0x80000000 fits the 32-bit IntPtr and keeps its bits.
+            value = unchecked((int) shortValue);
         }
         System.GC.KeepAlive(key);
         key.Dispose();

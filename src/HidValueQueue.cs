@@ -82,7 +82,7 @@ internal sealed class HidValueQueue : IDisposable {
         for (int i = 0; i < count; i++) {
             HidElement e = elements[i];
             AddElement(e);
-            if (recursive) AddElements(e.Children);
+            if (recursive) AddElements(e.Children, true);
         }
     }
 

@@ -54,7 +54,7 @@ internal sealed class IDeviceElementNames : HidDevice2, IDisposable, IController
 
 	public bool HasMotionSensors {
 		get {
-			return buttonCount > 0 || axisCount > 0 || hatCount > 0;
+			return accelerometerCount > 0 || gyroscopeCount > 0;
 		}
 	}
 

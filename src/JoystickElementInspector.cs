@@ -49,10 +49,10 @@ internal sealed class JoystickElementInspector: Rewired.Interfaces.IElementIdent
     }
 
     public void AssignStickValue(JoystickElementInspector.StickElement elementType, int stickIndex, int index, int value) {
-      // Rejects a stick index outside 0..StickCount-1 before Sticks is indexed. A device with no
-      // sticks therefore throws here for any index.
-      if (stickIndex < 0 || stickIndex >= StickCount) throw new System.ArgumentOutOfRangeException("stickIndex");
-      var stick = Sticks[stickIndex];
+      // Rejects a stick index outside 0..StickCount-1 before Sticks is indexed. Buttons belong to
+      // no stick, so a device with no sticks still records its buttons.
+      if (elementType != JoystickElementInspector.StickElement.Button && (stickIndex < 0 || stickIndex >= StickCount)) throw new System.ArgumentOutOfRangeException("stickIndex");
+      var stick = elementType == JoystickElementInspector.StickElement.Button ? null : Sticks[stickIndex];
       switch (elementType) {
         case JoystickElementInspector.StickElement.None:
           if (!stick.HasXAxis) throw new System.Exception("Stick " + stickIndex + " has no X-Axis but a value was assigned to it!");

@@ -353,6 +353,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
                 // above skips this previous entry for every other joystick.
                 joystick.CopyStateFrom(previousJoystick);
                 registry.Register(joystick);
+                break;
             }
         }
     }
@@ -370,10 +371,10 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
                 continue;
             }
             JoystickRegistry.JoystickRecord record = FindAvailableRecord(joystick, list, mode);
-            // This return ends the whole pass, not just this joystick. Joysticks later in the list
-            // wait for the next mode pass or get fresh ids.
+            // A joystick with no record waits for the next mode pass or gets a fresh id; the ones
+            // after it are still looked up.
             if (record == null) {
-                return;
+                continue;
             }
             int id = record.InputManagerId;
             // Records with a negative id were saved from joysticks that never had one, so there is

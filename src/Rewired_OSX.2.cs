@@ -212,8 +212,8 @@ internal class HidAxisElement : HidElementBase
 
                 if(IsSigned) {
                     CenterValue = 0;
-                    LogicalMin = range * -1;
-                    LogicalMax = range - 1;
+                    LogicalMin = range / -2;
+                    LogicalMax = range / 2 - 1;
                 }
                 else {
                     CenterValue = range / 2;
@@ -616,6 +616,9 @@ internal static class CoreFoundationNative2
     internal static extern NativeIndex CFBooleanGetTypeID();
     [DllImport(LibraryPath)]
     internal static extern NativeIndex CFNumberGetTypeID();
+    [DllImport(LibraryPath)]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static extern bool CFBooleanGetValue(IntPtr boolean);
     [DllImport(LibraryPath)]
     internal static extern IntPtr CFArrayCreateMutable(IntPtr allocator, NativeIndex capacity, IntPtr callBacks);
     [DllImport(LibraryPath)]

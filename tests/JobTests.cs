@@ -70,18 +70,23 @@ public class JobTests {
         using (var host = new Host()) {
             int other = host.Plug(Host.Gamepad("OTHER", vendorId: 0x0001));
             int pad = host.Plug(Host.Gamepad());
+            int twin = host.Plug(MacFrameworks.AddGamepad("IOHIDDevice", "Test Pad", 0x045E, 0x028E, "A1B2", 0x14200000, 0));
             host.Frame();
-            var first = host.Connected.Single(c => c.hw_vendorId == 0x045E);
+            var first = host.Connected.First(c => c.hw_vendorId == 0x045E);
+            var twinController = host.Connected.Last();
             MacFrameworks.Remove(pad);
             host.Frame();
             Assert.Equal(new[] { first.sourceJoystick.rewiredId }, host.Disconnected);
+            host.Plug(MacFrameworks.AddGamepad("IOHIDDevice", "Early Pad", 0x0002, 0x028E, "E1", 0x10000000, 0));
             host.Plug(pad);
             host.Frame();
-            var again = host.Connected.Last();
-            Assert.Equal(0x045E, again.hw_vendorId);
+            var again = host.Connected.Single(c => c.hw_vendorId == 0x045E && c != first && c != twinController);
             Assert.Equal(first.sourceJoystick.rewiredId, again.sourceJoystick.rewiredId);
             Assert.Equal(first.sourceJoystick.inputManagerId, again.sourceJoystick.inputManagerId);
-            Assert.Equal(3, host.Connected.Count);
+            Assert.Equal(5, host.Connected.Count);
+            MacFrameworks.SetValue(twin, 2, 255);
+            host.Frame();
+            Assert.Equal(1f, host.Data(twinController).axisValues[0]);
         }
     }
 
@@ -208,7 +213,9 @@ public class JobTests {
 
     [Fact]
     public void InspectorShowsTheDevicesAndLiveValuesAndPlusChangesTheDeviceShown() {
-        int pad = Host.Gamepad(), other = MacFrameworks.AddGamepad("IOHIDDevice", "Other Pad", 0x0001, 0x028E, "B2", 0x24100000, 0);
+        int pad = Host.Gamepad(), other = MacFrameworks.AddDevice("IOHIDDevice", "Other Pad", "Stand-in Maker", "B2", "USB", 0x0001, 0x028E, 1, 0x24100000, 1, 5, 64, 64, 0);
+        MacFrameworks.AddElement(other, 0, 1, MacFrameworks.Collection, 1, 5, 0, 0, 0, false, null);
+        MacFrameworks.AddElement(other, 1, 2, MacFrameworks.InputButton, 9, 1, 1, 0, 1, false, null);
         MacFrameworks.Attach(pad);
         MacFrameworks.Attach(other);
         var inspector = new JoystickElementInspector();
@@ -223,6 +230,7 @@ public class JobTests {
             MacFrameworks.SetValue(pad, 2, 255);
             MacFrameworks.SetValue(pad, 6, 4);
             MacFrameworks.SetValue(pad, 13, 1);
+            MacFrameworks.SetValue(other, 2, 1);
             MacFrameworks.RunLoop();
             ReInput.absFrame++;
             inspector.Update();
@@ -237,6 +245,7 @@ public class JobTests {
             inspector.Update();
             Assert.Contains("Current OSX device 1: Other Pad\n", label.text);
             Assert.Contains("Vendor Id = 1\n", label.text);
+            Assert.Contains("Buttons  = 0\n", label.text);
         } finally {
             inspector.OnDestroy();
             MacFrameworks.Remove(pad);

@@ -31,6 +31,10 @@ public class RuleTests {
         inexact.CurrentValue = 1023;
         Assert.Equal(65535, inexact.Value);
 
+        var degenerateSigned = new HidAxisElement(1, 1, 0x30, 2, 8, -1, 0, -1, 0, 0, 0, 0, false);
+        degenerateSigned.CurrentValue = 0x7F;
+        Assert.Equal(65535, degenerateSigned.Value);
+
         var axisButton = new HidAxisElement(1, 9, 1, 2, 8, 0, 255, 0, 255, 0, 0, 0, true);
         Assert.Equal(0, axisButton.Value);
         axisButton.CurrentValue = 255;
@@ -196,6 +200,7 @@ public class RuleTests {
             var sorted = new List<HidDevice> { devices[3], devices[0], devices[1] };
             sorted.Sort(HidDevice.CompareDevices);
             Assert.Equal(new[] { devices[1], devices[0], devices[3] }, sorted);
+            Assert.Equal((-1, 1), (HidDevice.CompareDevices(devices[1], devices[2]), HidDevice.CompareDevices(devices[2], devices[1])));
         } finally {
             foreach (var device in devices) device.Dispose();
             foreach (int pad in stand) MacFrameworks.Remove(pad);

@@ -33,6 +33,7 @@ enum { T_STRING = 7, T_NUMBER, T_BOOLEAN, T_ARRAY, T_DICT, T_RUNLOOP, T_UUID, T_
 typedef struct Obj { CFTypeID type; int rc; } Obj;
 typedef struct Str { Obj o; char *s; } Str;
 typedef struct Num { Obj o; int64_t v; CFIndex size; } Num;
+typedef struct Bool { Obj o; unsigned char v; } Bool;
 typedef struct Arr { Obj o; CFIndex n, cap; const void **items; int retains; } Arr;
 typedef struct Dict { Obj o; CFIndex n, cap; const void **keys, **vals; int retains; } Dict;
 typedef struct Uuid { Obj o; unsigned char b[16]; struct Uuid *next; } Uuid;
@@ -176,6 +177,7 @@ CFTypeID CFStringGetTypeID(void) { return T_STRING; }
 CFTypeID CFNumberGetTypeID(void) { return T_NUMBER; }
 CFTypeID CFBooleanGetTypeID(void) { return T_BOOLEAN; }
 CFTypeID CFArrayGetTypeID(void) { return T_ARRAY; }
+unsigned char CFBooleanGetValue(const void *b) { return ((const Bool *)b)->v; }
 
 const void *CFStringCreateWithCString(const void *alloc, const char *s, uint32_t encoding) {
     if (!s) return NULL;
@@ -559,6 +561,8 @@ int IOHIDElementIsRelative(Element *e) { return 0; }
 int IOHIDElementIsWrapping(Element *e) { return 0; }
 int IOHIDElementIsArray(Element *e) { return 0; }
 int IOHIDElementHasNullState(Element *e) { return e->nullState; }
+/* Every stand-in element rests in a preferred state when it is let go. */
+int IOHIDElementHasPreferredState(Element *e) { return 1; }
 const void *IOHIDElementGetName(Element *e) { return e->name; }
 uint32_t IOHIDElementGetReportSize(Element *e) { return e->reportSize; }
 CFIndex IOHIDElementGetLogicalMin(Element *e) { return e->logicalMin; }

@@ -62,6 +62,7 @@ internal static class HidDeviceInfoBuilder
 
 			elementArray.Add("Name", CfDictionaryHelper.ReadString(HidNative.IOHIDElementGetName(element)));
 			elementArray.Add("HasNullState", HidNative.IOHIDElementHasNullState(element));
+			elementArray.Add("HasPreferredState", HidNative.IOHIDElementHasPreferredState(element));
 			elementArray.Add("IsArray", HidNative.IOHIDElementIsArray(element));
 			elementArray.Add("IsRelative", HidNative.IOHIDElementIsRelative(element));
 			elementArray.Add("IsWrapping", HidNative.IOHIDElementIsWrapping(element));
@@ -272,9 +273,8 @@ namespace Rewired.OSX
 			if(isDisposed)
 				return;
 			
-			// The finalizer passes false and does not release the assertion here, so only Dispose
-			// gives up the assertion it holds.
-			if(disposing && useIOPM)
+			// The finalizer passes false and still releases the native assertion it holds.
+			if(useIOPM)
 				ReleaseSleepAssertion();
 			
 			isDisposed = true;
