@@ -1,0 +1,9 @@
+internal struct HidDeviceDetails
+{
+    public uint FirstValue;
+
+    public uint SecondValue;
+    public uint ThirdValue;
+    public uint FourthValue;
+    public uint FifthValue;
+}

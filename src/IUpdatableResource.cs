@@ -1,0 +1,8 @@
+using System;
+
+internal interface IUpdatableResource : IDisposable
+{
+    int Order { get; }
+
+    void Update();
+}

@@ -1,0 +1,4 @@
+internal struct ObjectHolder
+{
+    public object Reference;
+}
