@@ -21,21 +21,22 @@ internal class ForceFeedbackDevice : ForceFeedbackDeviceBase, IForceFeedbackDevi
         return base.ReleaseFFDevice();  
     }
 
-    public void SetVibration(int actuatorIndex, float value, bool stopDevice) {
+    public void SetVibration(int actuatorIndex, float value, bool stopOtherMotors) {
         // An out-of-range actuator or a device without force feedback is ignored without error.
-        if(actuatorIndex < 0 || actuatorIndex >= Order) return;
+        if(actuatorIndex < 0 || actuatorIndex >= ActuatorCount) return;
         if(!HasDevice) return;                                
-        // With stopDevice set, every actuator is zeroed first so only this actuator keeps a level.
-        if(stopDevice) Array.Clear(valueBuffer, 0, valueBuffer.Length);
-        valueBuffer[actuatorIndex] = MathTools.Clamp01(value);
+        // With stopOtherMotors set, every actuator is zeroed first so only this actuator keeps a
+        // level.
+        if(stopOtherMotors) Array.Clear(motorLevels, 0, motorLevels.Length);
+        motorLevels[actuatorIndex] = MathTools.Clamp01(value);
         needsCommit = true;            
     }
 
     public void StopVibration() {
         if(!HasDevice) return;
-        if(Order == 0) return;
+        if(ActuatorCount == 0) return;
         
-        Array.Clear(valueBuffer, 0, valueBuffer.Length);
+        Array.Clear(motorLevels, 0, motorLevels.Length);
         StopEffect();
         ReleaseFFDeviceWithEffect();
     }
@@ -43,26 +44,26 @@ internal class ForceFeedbackDevice : ForceFeedbackDeviceBase, IForceFeedbackDevi
     private void InitFFWithEffect() {
 
         if(!HasDevice) return;
-        if(Order == 0) return;
+        if(ActuatorCount == 0) return;
 
         // Any previous effect is unloaded and released first, so only one native effect exists per
         // device.
         ReleaseFFDeviceWithEffect();
 
         // Create the effect.
-        EffectDescriptor axesParam = new EffectDescriptor();
+        EffectDescriptor descriptor = new EffectDescriptor();
         ConstantForce effect = new ConstantForce();
-        axesParam.Size = (uint)Marshal.SizeOf(axesParam);
+        descriptor.Size = (uint)Marshal.SizeOf(descriptor);
         // UInt32.MaxValue means no trigger button, so the effect runs only when started from code.
-        axesParam.TriggerButton = UInt32.MaxValue;
+        descriptor.TriggerButton = UInt32.MaxValue;
         // Maps 0..1 to 0..10000, e.g. 0.5 gives 5000; the clamp holds even for out-of-range input.
-        effect.Value = MathTools.Clamp((int)(valueBuffer[0] * 10000.0f), 0, 10000);
+        effect.Value = MathTools.Clamp((int)(motorLevels[0] * 10000.0f), 0, 10000);
         // Pinning keeps the struct from moving while the native call reads it through AxesPointer.
         GCHandle gcHandle = GCHandle.Alloc(effect, GCHandleType.Pinned);
 
-        axesParam.AxesPointer = gcHandle.AddrOfPinnedObject();
+        descriptor.AxesPointer = gcHandle.AddrOfPinnedObject();
         try {
-            if(ForceFeedbackNative.FFDeviceCreateEffect(deviceHandle, NativeConstants.FactoryUuid01, ref axesParam, ref contextHandle) != ErrorCode.CodeZero || contextHandle == IntPtr.Zero) throw new Exception();
+            if(ForceFeedbackNative.FFDeviceCreateEffect(deviceHandle, NativeConstants.ConstantForceEffectTypeId, ref descriptor, ref effectHandle) != ErrorCode.CodeZero || effectHandle == IntPtr.Zero) throw new Exception();
         } catch {
             ReleaseFFDeviceWithEffect();
             return;
@@ -79,43 +80,43 @@ internal class ForceFeedbackDevice : ForceFeedbackDeviceBase, IForceFeedbackDevi
 
     // Control vibration.
     private bool StartEffect(uint numIterations, EffectStartFlags flags) {
-        if(!HasDevice || !HasContext) return false;
+        if(!HasDevice || !HasEffect) return false;
         try {
-            return ForceFeedbackNative.FFEffectStart(contextHandle, numIterations, flags) == ErrorCode.CodeZero;
+            return ForceFeedbackNative.FFEffectStart(effectHandle, numIterations, flags) == ErrorCode.CodeZero;
         } catch {}
         return false;                        
     }
     private bool StopEffect() {
-        if(!HasDevice || !HasContext) return false;
+        if(!HasDevice || !HasEffect) return false;
         try {
-            return ForceFeedbackNative.FFEffectStop(contextHandle) == ErrorCode.CodeZero;
+            return ForceFeedbackNative.FFEffectStop(effectHandle) == ErrorCode.CodeZero;
         } catch {}
         return false;           
     }
     private bool UnloadEffect() {
-        if(!HasDevice || !HasContext) return false;
+        if(!HasDevice || !HasEffect) return false;
         try {
-            return ForceFeedbackNative.FFEffectUnload(contextHandle) == ErrorCode.CodeZero;
+            return ForceFeedbackNative.FFEffectUnload(effectHandle) == ErrorCode.CodeZero;
         } catch {}
         return false;
     }
     private bool DownloadEffect() {
-        if(!HasDevice || !HasContext) return false;
+        if(!HasDevice || !HasEffect) return false;
         try {
-            return ForceFeedbackNative.FFEffectDownload(contextHandle) == ErrorCode.CodeZero;
+            return ForceFeedbackNative.FFEffectDownload(effectHandle) == ErrorCode.CodeZero;
         } catch {}
         return false;
     }      
     private bool ReleaseFFDeviceWithEffect() {
-        if(!HasDevice || !HasContext) return false;
+        if(!HasDevice || !HasEffect) return false;
         UnloadEffect();
         try {
-            return ForceFeedbackNative.FFDeviceReleaseEffect(deviceHandle, contextHandle) == ErrorCode.CodeZero;
+            return ForceFeedbackNative.FFDeviceReleaseEffect(deviceHandle, effectHandle) == ErrorCode.CodeZero;
         } catch {}
         finally {
             // The reference is cleared even if release fails, so the effect is never released
             // twice.
-            contextHandle = IntPtr.Zero;
+            effectHandle = IntPtr.Zero;
         }
         return false;
     }

@@ -20,9 +20,9 @@ internal abstract class ForceFeedbackDeviceBase : IDisposable, IUpdatableResourc
 
 	protected FFDeviceCapabilities capabilities;
 
-	protected IntPtr contextHandle;
+	protected IntPtr effectHandle;
 
-	protected float[] valueBuffer;
+	protected float[] motorLevels;
 
 	protected bool needsCommit;
 
@@ -30,16 +30,16 @@ internal abstract class ForceFeedbackDeviceBase : IDisposable, IUpdatableResourc
 
 	protected bool HasDevice { get { return deviceHandle != IntPtr.Zero; } }
 
-	protected bool HasContext { get { return contextHandle != IntPtr.Zero; } }
+	protected bool HasEffect { get { return effectHandle != IntPtr.Zero; } }
 
-	public int Order { get { return (int)capabilities.Axes; } }
+	public int ActuatorCount { get { return (int)capabilities.Axes; } }
 
 	public ForceFeedbackDeviceBase(IntPtr deviceRef, FFDeviceCapabilities capabilities)
 	{
 		deviceHandle = deviceRef;
 		this.capabilities = capabilities;
-		// One value per axis.
-		valueBuffer = new float[(int)capabilities.Axes];
+		// One level per actuator; the capabilities count the actuators as axes.
+		motorLevels = new float[(int)capabilities.Axes];
 	}
 
 	public virtual void Update()

@@ -166,7 +166,7 @@ internal sealed class HidDevice : IDisposable, IControllerDeviceInfo
             HidVendorId,
             ControllerId,
             hardwareName,
-            LastSeenTime.ToString(),
+            Version.ToString(),
             serialNumber,
             logicalDeviceIndex
         }));
@@ -385,19 +385,29 @@ internal sealed class HidDevice : IDisposable, IControllerDeviceInfo
         get { return StringTools.SanitizeDeviceString(CollectionTools.GetDictionaryValueSafe<string>(_properties, "SerialNumber")); }
     }
 
-    public long LastSeenTime
+    public long Version
     {
         get { return CollectionTools.GetDictionaryValueSafe<long>(_properties, "VersionNumber"); }
     }
 
-    public ushort ProductId
+    public ushort PrimaryUsagePage
     {
         get { return (ushort)CollectionTools.GetDictionaryValueSafe<long>(_properties, "PrimaryUsagePage"); }
     }
 
-    public ushort VendorId
+    public ushort PrimaryUsage
     {
         get { return (ushort)CollectionTools.GetDictionaryValueSafe<long>(_properties, "PrimaryUsage"); }
+    }
+
+    ushort IControllerDeviceInfo.ProductId
+    {
+        get { return (ushort)ControllerId; }
+    }
+
+    ushort IControllerDeviceInfo.VendorId
+    {
+        get { return (ushort)HidVendorId; }
     }
 
     #endregion

@@ -71,12 +71,12 @@ internal abstract class HidDevice2 : System.IDisposable, IControllerDeviceInfo, 
         get;
     }
 
-    public abstract bool IsConnected
+    public abstract bool SupportsVibration
     {
         get;
     }
 
-    public abstract int ElementCount
+    public abstract int VibrationMotorCount
     {
         get;
     }
@@ -165,9 +165,9 @@ internal abstract class HidDevice2 : System.IDisposable, IControllerDeviceInfo, 
             return false;
         }
 
-        // Every identity field must be equal, including LastSeenTime and ArrivalIndex. The string
+        // Every identity field must be equal, including Version and ArrivalIndex. The string
         // fields use value equality, and two null names count as equal.
-        if (this.PovCount != other.PovCount || this.HardwareId != other.HardwareId || this.ControllerId != other.ControllerId || this.LastSeenTime != other.LastSeenTime || this.HardwareName != other.HardwareName || this.ProductName != other.ProductName || this.ManufacturerName != other.ManufacturerName || this.ArrivalIndex != other.ArrivalIndex)
+        if (this.PovCount != other.PovCount || this.HardwareId != other.HardwareId || this.ControllerId != other.ControllerId || this.Version != other.Version || this.HardwareName != other.HardwareName || this.ProductName != other.ProductName || this.ManufacturerName != other.ManufacturerName || this.ArrivalIndex != other.ArrivalIndex)
         {
             return false;
         }
@@ -201,7 +201,7 @@ internal abstract class HidDevice2 : System.IDisposable, IControllerDeviceInfo, 
     /// Gets a unique identifier for a device based on certain characteristics of the device. May not be possible on all platforms.
     /// </summary>
     /// <value>The hardware identifier string.</value>
-    public string Name
+    public string HardwareIdentifier
     {
         // Platform, source, product name, hardware id and controller id are joined with no
         // separator, in that order, before formatting. The same device on the same platform
@@ -306,11 +306,11 @@ internal abstract class HidDevice2 : System.IDisposable, IControllerDeviceInfo, 
     }
 
     /// <summary>
-    /// The time the device was last seen.
+    /// The device's version number.
     /// </summary>
-    public long LastSeenTime
+    public long Version
     {
-        get { return this.HidDevice.LastSeenTime; }
+        get { return this.HidDevice.Version; }
     }
 
     /// <summary>

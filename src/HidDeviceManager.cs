@@ -321,7 +321,7 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangeList
         if (device == null) { return null; }
 
         // Don't add non-joystick for default drivers.
-        bool notJoystick = (device.ProductId != 1 || !HidUsageMapper.GenericDesktop.IsJoystick(device.VendorId));
+        bool notJoystick = (device.PrimaryUsagePage != HidUsageMapper.GenericDesktopPage || !HidUsageMapper.GenericDesktop.IsJoystick(device.PrimaryUsage));
         if (notJoystick && !useCustomDrivers) {
             return null;
         }

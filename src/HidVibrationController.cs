@@ -45,9 +45,9 @@ internal class HidVibrationController : ForceFeedbackDeviceBase, IForceFeedbackD
 
     public void SetMotors(float leftMotorLevel, float rightMotorLevel) {
         if(!HasDevice) return;
-        if(this.Order == 0) return;
-        this.valueBuffer[0] = MathTools.Clamp01(leftMotorLevel);
-        if(this.Order > 1) this.valueBuffer[1] = MathTools.Clamp01(rightMotorLevel);
+        if(this.ActuatorCount == 0) return;
+        this.motorLevels[0] = MathTools.Clamp01(leftMotorLevel);
+        if(this.ActuatorCount > 1) this.motorLevels[1] = MathTools.Clamp01(rightMotorLevel);
         this.needsCommit = true;
     }
 
@@ -78,27 +78,27 @@ internal class HidVibrationController : ForceFeedbackDeviceBase, IForceFeedbackD
 
     public void SetVibration(int motorIndex, float motorLevel, bool stopOthers) {
         if(!HasDevice) return;
-        if(motorIndex < 0 || motorIndex >= this.Order) return;
+        if(motorIndex < 0 || motorIndex >= this.ActuatorCount) return;
         // With stopOthers, every motor is zeroed before the chosen one is set.
-        if(stopOthers) Array.Clear(this.valueBuffer, 0, this.valueBuffer.Length);
-        this.valueBuffer[motorIndex] = MathTools.Clamp01(motorLevel);
+        if(stopOthers) Array.Clear(this.motorLevels, 0, this.motorLevels.Length);
+        this.motorLevels[motorIndex] = MathTools.Clamp01(motorLevel);
         this.needsCommit = true;
     }
 
     public void StopVibration() {
         if(!HasDevice) return;
-        if(this.Order == 0) return;
-        Array.Clear(this.valueBuffer, 0, this.valueBuffer.Length);
+        if(this.ActuatorCount == 0) return;
+        Array.Clear(this.motorLevels, 0, this.motorLevels.Length);
         this.Commit();
     }
 
     public void CommitAndFlush() {
         if(!HasDevice) return;
-        if(this.Order == 0) return;
+        if(this.ActuatorCount == 0) return;
 
         // The levels are zeroed and sent synchronously, not through the queue, so the stop reaches
         // the device before this returns.
-        Array.Clear(this.valueBuffer, 0, this.valueBuffer.Length);
+        Array.Clear(this.motorLevels, 0, this.motorLevels.Length);
         lock(this.syncObj) {
             base.Commit();
             SendMotorLevels(false);
@@ -108,25 +108,25 @@ internal class HidVibrationController : ForceFeedbackDeviceBase, IForceFeedbackD
     // Performs the data transfer
     private void SendMotorLevels(bool deferred = true) {
         if(!HasDevice) return;
-        if(this.Order == 0) return;
+        if(this.ActuatorCount == 0) return;
 
         if(!deferred) {
             lock(this.syncObj) {
                 this.Arm();
 
-                for(int i = 0; i < this.valueBuffer.Length && i < this.dataBuffer.Length; i++) {
+                for(int i = 0; i < this.motorLevels.Length && i < this.dataBuffer.Length; i++) {
                     // Levels scale from 0..1 to a byte and truncate: 1.0 gives 255, 0.5 gives 127.
                     // The loop stops at the shorter of the two buffers, so at most two bytes are
                     // written.
-                    this.dataBuffer.Write((byte)MathTools.Clamp((int)(this.valueBuffer[i] * 255.0f), 0, 255), i);
+                    this.dataBuffer.Write((byte)MathTools.Clamp((int)(this.motorLevels[i] * 255.0f), 0, 255), i);
                 }
 
                 this.SendCommand(CommandType.Pulse);
             } // lock syncObj
         } else {
             // A motor the device lacks is sent as 0.
-            float motor1Level = this.Order > 0 ? this.valueBuffer[0] : 0.0f;
-            float motor2Level = this.Order > 1 ? this.valueBuffer[1] : 0.0f;
+            float motor1Level = this.ActuatorCount > 0 ? this.motorLevels[0] : 0.0f;
+            float motor2Level = this.ActuatorCount > 1 ? this.motorLevels[1] : 0.0f;
 
             var obj = new MotorPacket(
                 (byte)MathTools.Clamp((int)(motor1Level * 255.0f), 0, 255),
@@ -148,14 +148,14 @@ internal class HidVibrationController : ForceFeedbackDeviceBase, IForceFeedbackD
 
     private void CheckRefresh() {
         if(!HasDevice) return;
-        if(this.Order == 0) return;
+        if(this.ActuatorCount == 0) return;
         if(ReInput.unscaledTime < this.refreshTime) return;
 
         bool anyActive = false;
-        for(int i = 0; i < this.valueBuffer.Length; i++) {
+        for(int i = 0; i < this.motorLevels.Length; i++) {
             // Negative and near-zero levels count as idle. When every motor is idle, nothing is
             // re-sent, so a stop is sent only once.
-            if(this.valueBuffer[i] < 0f || MathTools.Approximately(this.valueBuffer[i], 0f)) continue;
+            if(this.motorLevels[i] < 0f || MathTools.Approximately(this.motorLevels[i], 0f)) continue;
             anyActive = true;
             break;
         }

@@ -14,7 +14,7 @@ internal interface IControllerDeviceInfo
     Rewired.Controller.Extension Extension { get; }
     string HardwareName { get; }
     string SerialNumber { get; }
-    long LastSeenTime { get; }
+    long Version { get; }
     ushort ProductId { get; }
     ushort VendorId { get; }
     long InternalId { get; }

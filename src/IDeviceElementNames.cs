@@ -175,13 +175,13 @@ internal sealed class IDeviceElementNames : HidDevice2, IDisposable, IController
 		}
 	}
 
-	public override bool IsConnected {
+	public override bool SupportsVibration {
 		get {
 			return HidDevice.Driver.VibrationMotorCount > 0;
 		}
 	}
 
-	public override int ElementCount {
+	public override int VibrationMotorCount {
 		get {
 			return HidDevice.Driver.VibrationMotorCount;
 		}

@@ -2,7 +2,7 @@ using System;
 
 internal interface IUpdatableResource : IDisposable
 {
-    int Order { get; }
+    int ActuatorCount { get; }
 
     void Update();
 }

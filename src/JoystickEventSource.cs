@@ -9,9 +9,9 @@ internal interface JoystickEventSource : IControllerDeviceInfo {
     int AxisCount { get; }
     int ButtonCount { get; }
     int PovCount { get; }
-    bool IsConnected { get; }
-    int ElementCount { get; }
-    string Name { get; }
+    bool SupportsVibration { get; }
+    int VibrationMotorCount { get; }
+    string HardwareIdentifier { get; }
     void SetVibration(int motorIndex, float motorLevel, bool stopOtherMotors);
     void StopVibration();
     void SetElementChangedDelegate(IElementChangeListener listener);

@@ -649,7 +649,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             if (nativeJoystick == null) {
                 return;
             }
-            if (!nativeJoystick.IsConnected) {
+            if (!nativeJoystick.SupportsVibration) {
                 return;
             }
             nativeJoystick.SetVibration(motorIndex, amount, false);
@@ -662,7 +662,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             if (nativeJoystick == null) {
                 return;
             }
-            if (!nativeJoystick.IsConnected) {
+            if (!nativeJoystick.SupportsVibration) {
                 return;
             }
             nativeJoystick.StopVibration();
@@ -1443,7 +1443,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             info.inputManagerSource = nativeJoystick.Source;
             info.inputSource = info.inputManagerSource;
             info.deviceType = Rewired.ControlDeviceType.Joystick;
-            info.hardwareIdentifier = nativeJoystick.Name;
+            info.hardwareIdentifier = nativeJoystick.HardwareIdentifier;
             info.hardwareAxisCount = hardwareAxisCount;
             info.hardwareButtonCount = hardwareButtonCount;
             info.hardwareHatCount = hardwareHatCount;
@@ -1452,10 +1452,10 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             info.hw_manufacturer = nativeJoystick.ManufacturerName;
             info.hw_serialNumber = nativeJoystick.SerialNumber;
             info.hw_vendorId = nativeJoystick.VendorId;
-            info.hw_version = (int)nativeJoystick.LastSeenTime;
-            info.hw_supportsVibration = nativeJoystick.IsConnected;
+            info.hw_version = (int)nativeJoystick.Version;
+            info.hw_supportsVibration = nativeJoystick.SupportsVibration;
             if (nativeJoystick != null) {
-                info.hw_localVibrationMotorCount = nativeJoystick.ElementCount;
+                info.hw_localVibrationMotorCount = nativeJoystick.VibrationMotorCount;
                 return;
             }
             info.hw_localVibrationMotorCount = 0;
@@ -1934,7 +1934,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
                 record.SerialNumber = joystick.nativeJoystick.SerialNumber;
                 record.VendorId = joystick.nativeJoystick.VendorId;
                 record.ProductId = joystick.nativeJoystick.ProductId;
-                record.HardwareVersion = joystick.nativeJoystick.LastSeenTime;
+                record.HardwareVersion = joystick.nativeJoystick.Version;
                 record.PlatformId = joystick.nativeJoystick.InternalId;
                 record.ConnectionType = joystick.nativeJoystick.ConnectionType;
                 RemoveDuplicates(joystick.rewiredId, f);
@@ -1956,7 +1956,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             record.SerialNumber = joystick.nativeJoystick.SerialNumber;
             record.VendorId = joystick.nativeJoystick.VendorId;
             record.ProductId = joystick.nativeJoystick.ProductId;
-            record.HardwareVersion = joystick.nativeJoystick.LastSeenTime;
+            record.HardwareVersion = joystick.nativeJoystick.Version;
             record.PlatformId = joystick.nativeJoystick.InternalId;
             record.ConnectionType = joystick.nativeJoystick.ConnectionType;
             list.Add(record);
@@ -2039,7 +2039,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
                     if (ProductId != joystick.nativeJoystick.ProductId) {
                         return false;
                     }
-                    if (HardwareVersion != joystick.nativeJoystick.LastSeenTime) {
+                    if (HardwareVersion != joystick.nativeJoystick.Version) {
                         return false;
                     }
                     if (SerialNumber != joystick.nativeJoystick.SerialNumber) {
@@ -2060,7 +2060,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
                     if (ProductId != joystick.nativeJoystick.ProductId) {
                         return false;
                     }
-                    if (HardwareVersion != joystick.nativeJoystick.LastSeenTime) {
+                    if (HardwareVersion != joystick.nativeJoystick.Version) {
                         return false;
                     }
                     if (ProductName != joystick.nativeJoystick.ProductName) {

@@ -77,86 +77,86 @@ internal static class NativeConstants {
     public const int ErrorCode21 = -2147220730;
     public const int ErrorCode22 = -2147220729;
 
-    public static IntPtr FactoryUuid01 {
+    public static IntPtr ConstantForceEffectTypeId {
         get {
-            // The twelve factory UUIDs differ only in the fourth byte, which counts up from 96 to
-            // 107. Keep the other fifteen bytes identical when adding or editing one.
+            // The twelve effect type UUIDs differ only in the fourth byte, which counts up from 96
+            // to 107. Keep the other fifteen bytes identical when adding or editing one.
             return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 96, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
-    public static IntPtr FactoryUuid02 {
+    public static IntPtr RampForceEffectTypeId {
         get {
             return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 97, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
-    public static IntPtr FactoryUuid03 {
+    public static IntPtr SquareEffectTypeId {
         get {
             return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 98, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
-    public static IntPtr FactoryUuid04 {
+    public static IntPtr SineEffectTypeId {
         get {
             return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 99, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
-    public static IntPtr FactoryUuid05 {
+    public static IntPtr TriangleEffectTypeId {
         get {
             return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 100, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
-    public static IntPtr FactoryUuid06 {
+    public static IntPtr SawtoothUpEffectTypeId {
         get {
             return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 101, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
-    public static IntPtr FactoryUuid07 {
+    public static IntPtr SawtoothDownEffectTypeId {
         get {
             return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 102, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
-    public static IntPtr FactoryUuid08 {
+    public static IntPtr SpringEffectTypeId {
         get {
             return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 103, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
-    public static IntPtr FactoryUuid09 {
+    public static IntPtr DamperEffectTypeId {
         get {
             return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 104, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
-    public static IntPtr FactoryUuid10 {
+    public static IntPtr InertiaEffectTypeId {
         get {
             return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 105, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
-    public static IntPtr FactoryUuid11 {
+    public static IntPtr FrictionEffectTypeId {
         get {
             return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 106, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);
         }
     }
 
-    public static IntPtr FactoryUuid12 {
+    public static IntPtr CustomForceEffectTypeId {
         get {
             return CoreFoundationNative3.
 CFUUIDGetConstantUUIDWithBytes(IntPtr.Zero, 229, 89, 196, 107, 197, 205, 17, 214, 138, 28, 0, 3, 147, 83, 189, 0);

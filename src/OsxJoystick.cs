@@ -338,14 +338,14 @@ internal sealed class OsxJoystick : HidDevice2, System.IDisposable, IControllerD
             return count;
         }
     }
-    public override int ElementCount { get { return vibrationDevice == null ? 0 : vibrationDevice.Order; } }
+    public override int VibrationMotorCount { get { return vibrationDevice == null ? 0 : vibrationDevice.ActuatorCount; } }
     /// <summary>
     /// SetVibration and StopVibration do nothing unless the vibration device implements
     /// IForceFeedbackDevice.
     /// </summary>
-    public override bool IsConnected { get { return vibrationDevice is IForceFeedbackDevice; } }
-    public override void SetVibration(int motorIndex, float motorLevel, bool stopOtherMotors) { if (!IsConnected) return; (vibrationDevice as IForceFeedbackDevice).SetVibration(motorIndex, motorLevel, stopOtherMotors); }
-    public override void StopVibration() { if (!IsConnected) return; (vibrationDevice as IForceFeedbackDevice).StopVibration(); }
+    public override bool SupportsVibration { get { return vibrationDevice is IForceFeedbackDevice; } }
+    public override void SetVibration(int motorIndex, float motorLevel, bool stopOtherMotors) { if (!SupportsVibration) return; (vibrationDevice as IForceFeedbackDevice).SetVibration(motorIndex, motorLevel, stopOtherMotors); }
+    public override void StopVibration() { if (!SupportsVibration) return; (vibrationDevice as IForceFeedbackDevice).StopVibration(); }
     /// <summary>
     /// Each queued value is matched by cookie in this order: X axis, Y axis, other axis, hat, then
     /// button. The first match wins. Values that match nothing are still released.
