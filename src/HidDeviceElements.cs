@@ -40,20 +40,20 @@ internal sealed class HidDeviceElements {
 
         ushort usageId = usage.UsageId;
         added = false;
-        // Known usages always end up as axes and unknown usages only as hats, so a known hat usage
-        // is stored among the other axes.
-        if (element.IsKnownUsage) {
-            if (usagePage == 1) { // Generic desktop
+        // Axis elements always end up as axes and other elements only as hats, so a hat usage that
+        // was classed as an axis is stored among the other axes.
+        if (element.IsAxis) {
+            if (usagePage == HidUsageMapper.GenericDesktopPage) {
                 switch (usageId) {
-                    case 48: // Axis: x
+                    case (ushort)HidUsageMapper.GenericDesktop.GenericDesktopUsage.X:
                         // Only the first X and first Y take these slots. A second X or Y, like any
-                        // other known usage, falls through to otherAxes.
+                        // other axis, falls through to otherAxes.
                         if (xAxis == null) {
                             xAxis = element;
                             added = true;
                         }
                         break;
-                    case 49: // Axis: y
+                    case (ushort)HidUsageMapper.GenericDesktop.GenericDesktopUsage.Y:
                         if (yAxis == null) {
                             yAxis = element;
                             added = true;
@@ -62,16 +62,16 @@ internal sealed class HidDeviceElements {
                 }
             }
 
-            // Any known usage not taken as X or Y lands here, so a known element on a mappable
-            // page is always accepted.
+            // Any axis not taken as X or Y lands here, so an axis element on a mappable page is
+            // always accepted.
             if (!added) {
                 otherAxes.Add(element);
                 added = true;
             }
 
         } else {
-            // An unknown usage that is not a hat switch is rejected and TryAddElement returns
-            // false.
+            // An element that is neither an axis nor a hat switch is rejected and TryAddElement
+            // returns false.
             if (HidUsageMapper.IsHatSwitchUsage(usagePage, usageId)) {
                 // POV hat
                 povs.Add(element);
@@ -148,7 +148,7 @@ internal sealed class HidDeviceElements {
     /// <summary>
     /// Count of all axes (XAxis, YAxis, and OtherAxes).
     /// </summary>
-    public int ElementCount {
+    public int AxisCount {
         get {
             return otherAxes.Count + (xAxis == null ? 0 : 1) + (yAxis == null ? 0 : 1);
         }

@@ -9,15 +9,15 @@ internal sealed class HidElement {
     /// The dictionary is kept by reference, not copied, so later changes to it show through every
     /// property getter.
     /// </summary>
-    private Dictionary<string, object> _propertyDicionary;
+    private Dictionary<string, object> _properties;
     private HidUsage _usage;
     private List<HidElement> _children;
     private IntPtr _elementRef;
-    private readonly bool _isNullState;
-    private readonly bool _isPreferredState;
+    private readonly bool _isAxis;
+    private readonly bool _isPressureButton;
     private long _min;
     private long _max;
-    private bool _minMaxSwapped;
+    private bool _rangeForced;
     private int _unsignedMax;
     private uint _bitSize;
 
@@ -26,53 +26,52 @@ internal sealed class HidElement {
         get {
             // Only the cookie has a default (0). The other getters index the dictionary directly
             // and throw if their key is absent.
-            if (!_propertyDicionary.ContainsKey("ElementCookie")) return 0u;
-            return (uint)_propertyDicionary["ElementCookie"];
+            if (!_properties.ContainsKey("ElementCookie")) return 0u;
+            return (uint)_properties["ElementCookie"];
         }
     }
     public HidUsage Usage { get { return _usage; } }
     public List<HidElement> Children { get { return _children; } }
-    public string Name { get { return (string)_propertyDicionary["Name"]; } }
-    public bool HasNullState { get { return (bool)_propertyDicionary["HasNullState"]; } }
-    public bool HasPreferredState { get { return (bool)_propertyDicionary["HasPreferredState"]; } }
-    public bool IsArray { get { return (bool)_propertyDicionary["IsArray"]; } }
-    public bool IsRelative { get { return (bool)_propertyDicionary["IsRelative"]; } }
-    public bool IsWrapping { get { return (bool)_propertyDicionary["IsWrapping"]; } }
+    public string Name { get { return (string)_properties["Name"]; } }
+    public bool HasNullState { get { return (bool)_properties["HasNullState"]; } }
+    public bool HasPreferredState { get { return (bool)_properties["HasPreferredState"]; } }
+    public bool IsArray { get { return (bool)_properties["IsArray"]; } }
+    public bool IsRelative { get { return (bool)_properties["IsRelative"]; } }
+    public bool IsWrapping { get { return (bool)_properties["IsWrapping"]; } }
     /// <summary>
     /// Forced elements report the corrected _min/_max instead of the device's declared range.
     /// </summary>
-    public long LogicalMax { get { return (!_isNullState && !_isPreferredState) ? (long)_propertyDicionary["Max"] : _max; } }
-    public long LogicalMin { get { return (!_isNullState && !_isPreferredState) ? (long)_propertyDicionary["Min"] : _min; } }
-    public uint ReportSize { get { return (uint)_propertyDicionary["ReportSize"]; } }
+    public long LogicalMax { get { return (!_isAxis && !_isPressureButton) ? (long)_properties["Max"] : _max; } }
+    public long LogicalMin { get { return (!_isAxis && !_isPressureButton) ? (long)_properties["Min"] : _min; } }
+    public uint ReportSize { get { return (uint)_properties["ReportSize"]; } }
     public IntPtr ElementRef { get { return _elementRef; } }
-    public bool IsKnownUsage { get { return _isNullState; } }
-    public bool IsSpecialUsage { get { return _isPreferredState; } }
+    public bool IsAxis { get { return _isAxis; } }
+    public bool IsPressureSensitive { get { return _isPressureButton; } }
 
     /// <summary>
     /// The same dictionary shape is expected at every level. Nested "Elements" entries are built
     /// recursively into child elements.
     /// </summary>
     public HidElement(Dictionary<string, object> properties) {
-        _propertyDicionary = properties;
-        uint usagePage = CollectionTools.GetDictionaryValueSafe<uint>(_propertyDicionary, "UsagePage");
-        uint usage = CollectionTools.GetDictionaryValueSafe<uint>(_propertyDicionary, "Usage");
+        _properties = properties;
+        uint usagePage = CollectionTools.GetDictionaryValueSafe<uint>(_properties, "UsagePage");
+        uint usage = CollectionTools.GetDictionaryValueSafe<uint>(_properties, "Usage");
 
         _usage = new HidUsage((ushort)usagePage, (ushort)usage);
 
         if (properties.ContainsKey(ElementRefPtrKey)) {
-            IntPtr cookie = (IntPtr)properties[ElementRefPtrKey];
-            _elementRef = cookie;
+            _elementRef = (IntPtr)properties[ElementRefPtrKey];
         }
 
-        if (_propertyDicionary.ContainsKey("Elements")) {
-            List<object> children = (List<object>)_propertyDicionary["Elements"];
+        if (_properties.ContainsKey("Elements")) {
+            List<object> children = (List<object>)_properties["Elements"];
             _children = CreateElements(children);
         } else {
             _children = new List<HidElement>();
         }
 
-        // This must be set before _IsNullOrPreferred, because _IsOrphan and _ForceMinMax both read
-        // _bitSize.
+        // This must be set before _IsAxisOrPressureButton, because _IsPressureButton and _ForceMinMax
+        // both read _bitSize.
         _bitSize = ReportSize;
 
         // For example, 8 bits gives 256. At 0 or 32 bits and above it stays 0, so ToUnsignedValue
@@ -81,13 +80,13 @@ internal sealed class HidElement {
             _unsignedMax = 1 << (int)_bitSize;
         }
 
-        // The out parameter sets _isPreferredState before _ForceMinMax runs, while _isNullState is
+        // The out parameter sets _isPressureButton before _ForceMinMax runs, while _isAxis is
         // still false. So for axes, LogicalMin/Max read the dictionary. For the other branch they
         // read _min/_max, which are still 0, and that forces the range.
-        if (_IsNullOrPreferred((ushort)usagePage, (ushort)usage, out _isPreferredState)) {
+        if (_IsAxisOrPressureButton((ushort)usagePage, (ushort)usage, out _isPressureButton)) {
             _ForceMinMax();
-            if (!_isPreferredState) {
-                _isNullState = true;
+            if (!_isPressureButton) {
+                _isAxis = true;
             }
         }
     }
@@ -109,7 +108,7 @@ internal sealed class HidElement {
         return newElements;
     }
 
-    public Dictionary<string, object> Properties { get { return _propertyDicionary; } }
+    public Dictionary<string, object> Properties { get { return _properties; } }
 
     public string Normalize(string value) {
         return value;
@@ -120,7 +119,7 @@ internal sealed class HidElement {
     /// unforced elements pass through unchanged.
     /// </summary>
     public int ToUnsignedValue(int value) {
-        if (_minMaxSwapped && value < 0) {
+        if (_rangeForced && value < 0) {
             value += _unsignedMax;
         }
         return value;
@@ -182,15 +181,15 @@ internal sealed class HidElement {
         return str;
     }
 
-    private bool _IsNullOrPreferred(ushort a, ushort b, out bool f) {
-        f = false;
-        if (HidUsageMapper.IsAxisUsage(a, b)) {
+    private bool _IsAxisOrPressureButton(ushort usagePage, ushort usage, out bool isPressureButton) {
+        isPressureButton = false;
+        if (HidUsageMapper.IsAxisUsage(usagePage, usage)) {
             return true;
         }
-        return _IsOrphan(a, b, out f);
+        return _IsPressureButton(usagePage, usage, out isPressureButton);
     }
 
-    private bool _IsOrphan(ushort a, ushort b, out bool isButton) {
+    private bool _IsPressureButton(ushort usagePage, ushort usage, out bool isButton) {
         isButton = false;
         // Single-bit elements never count here, so isButton stays false for them.
         if (_bitSize <= 1u) {
@@ -208,11 +207,11 @@ internal sealed class HidElement {
                 int num = 1 << (int)_bitSize;
                 _min = 0L;
                 _max = num - 1;
-                _minMaxSwapped = true;
+                _rangeForced = true;
             } else {
                 _min = 0L;
                 _max = 65535L;
-                _minMaxSwapped = true;
+                _rangeForced = true;
             }
         } else {
             _min = LogicalMin;

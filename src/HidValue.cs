@@ -1,7 +1,7 @@
 using System;
 
 internal struct HidValue {
-    private IntPtr _iohidElementRef;
+    private IntPtr _valueRef;
     private uint _elementCookie;
 
     /// <summary>
@@ -9,13 +9,13 @@ internal struct HidValue {
     /// 0.
     /// </summary>
     public void Initialize(IntPtr valueRef) {
-        _iohidElementRef = valueRef;
+        _valueRef = valueRef;
         _elementCookie = 0u;
 
-        if (_iohidElementRef == IntPtr.Zero) return;
+        if (_valueRef == IntPtr.Zero) return;
         IntPtr elementRef = this.Element;
         if (elementRef != IntPtr.Zero) {
-            try { _elementCookie = (uint)HidNative.GetElementCookie(elementRef); } catch { }
+            try { _elementCookie = HidNative.GetElementCookie(elementRef); } catch { }
         }
     }
 
@@ -23,16 +23,16 @@ internal struct HidValue {
     /// The reference is zeroed after release, so a second Release call does nothing.
     /// </summary>
     public void Release() {
-        if (_iohidElementRef != IntPtr.Zero) {
-            try { CoreFoundationNative2.CFRelease(_iohidElementRef); } catch { }
-            _iohidElementRef = IntPtr.Zero;
+        if (_valueRef != IntPtr.Zero) {
+            try { CoreFoundationNative2.CFRelease(_valueRef); } catch { }
+            _valueRef = IntPtr.Zero;
         }
     }
 
     /// <summary>
     /// This returns the cached element cookie.
     /// </summary>
-    public uint Length { get { return _elementCookie; } }
+    public uint Cookie { get { return _elementCookie; } }
 
     /// <summary>
     /// Evaluate the IOHIDValue to an integer value
@@ -40,7 +40,7 @@ internal struct HidValue {
     public int IntegerValue {
         get {
             // A failing call yields 0, which cannot be told apart from a real reading of 0.
-            try { return (int)HidNative.IOHIDValueGetIntegerValue(_iohidElementRef); } catch { return 0; }
+            try { return (int)HidNative.IOHIDValueGetIntegerValue(_valueRef); } catch { return 0; }
         }
     }
 
@@ -50,7 +50,7 @@ internal struct HidValue {
     public IntPtr Element {
         get {
             // A failing call yields IntPtr.Zero, which Initialize treats as no element.
-            try { return HidNative.IOHIDValueGetElement(_iohidElementRef); } catch { return IntPtr.Zero; }
+            try { return HidNative.IOHIDValueGetElement(_valueRef); } catch { return IntPtr.Zero; }
         }
     }
 }

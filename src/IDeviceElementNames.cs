@@ -202,7 +202,7 @@ internal sealed class IDeviceElementNames : HidDevice2, IDisposable, IController
 	/// <summary>
 	/// The inspector shows this as the axis's live reading, -1 to 1 with two decimals.
 	/// </summary>
-	public string GetAxisName(int index) {
+	public string GetAxisValueText(int index) {
 		return GetAxisValue(index).ToString("0.00");
 	}
 
@@ -216,7 +216,7 @@ internal sealed class IDeviceElementNames : HidDevice2, IDisposable, IController
 	/// <summary>
 	/// The inspector shows this as the hat's live angle in hundredths of a degree, -1 when centred.
 	/// </summary>
-	public string GetHatName(int index) {
+	public string GetHatValueText(int index) {
 		return GetHatValue(index).ToString();
 	}
 

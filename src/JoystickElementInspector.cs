@@ -54,7 +54,7 @@ internal sealed class JoystickElementInspector: Rewired.Interfaces.IElementIdent
       if (elementType != JoystickElementInspector.StickElement.Button && (stickIndex < 0 || stickIndex >= StickCount)) throw new System.ArgumentOutOfRangeException("stickIndex");
       var stick = elementType == JoystickElementInspector.StickElement.Button ? null : Sticks[stickIndex];
       switch (elementType) {
-        case JoystickElementInspector.StickElement.None:
+        case JoystickElementInspector.StickElement.XAxis:
           if (!stick.HasXAxis) throw new System.Exception("Stick " + stickIndex + " has no X-Axis but a value was assigned to it!");
           stick.XValue = value;
           break;
@@ -62,7 +62,7 @@ internal sealed class JoystickElementInspector: Rewired.Interfaces.IElementIdent
           if (!stick.HasYAxis) throw new System.Exception("Stick " + stickIndex + " has no Y-Axis but a value was assigned to it!");
           stick.YValue = value;
           break;
-        case JoystickElementInspector.StickElement.XAxis:
+        case JoystickElementInspector.StickElement.OtherAxis:
           stick.SetOtherValue(index, value);
           break;
         case JoystickElementInspector.StickElement.Hat:
@@ -172,9 +172,9 @@ internal sealed class JoystickElementInspector: Rewired.Interfaces.IElementIdent
   }
 
   private enum StickElement {
-    None = 0,
+    XAxis = 0,
     YAxis,
-    XAxis,
+    OtherAxis,
     Hat,
     Button,
   }
@@ -274,10 +274,10 @@ internal sealed class JoystickElementInspector: Rewired.Interfaces.IElementIdent
       }
     } else if (entry.Device.Kind == JoystickKind.AxisBased) {
       for (var i = 0; i < entry.Device.AxisCount; i++) {
-        AppendValue(" Axis " + i + ":", (entry.Device as IDeviceElementNames).GetAxisName(i) + " (" + (entry.Device as IDeviceElementNames).GetAxisUsageName(i) + ")");
+        AppendValue(" Axis " + i + ":", (entry.Device as IDeviceElementNames).GetAxisValueText(i) + " (" + (entry.Device as IDeviceElementNames).GetAxisUsageName(i) + ")");
       }
       for (var i = 0; i < entry.Device.PovCount; i++) {
-        AppendValue(" Hat " + i + ":", (entry.Device as IDeviceElementNames).GetHatName(i));
+        AppendValue(" Hat " + i + ":", (entry.Device as IDeviceElementNames).GetHatValueText(i));
       }
     }
 

@@ -303,7 +303,7 @@ internal sealed class OsxJoystick : HidDevice2, System.IDisposable, IControllerD
     }
     public override bool IsButtonPressureSensitive(int index) {
         if (index < 0 || index >= ButtonCount) return false;
-        return Buttons[index].IsSpecialUsage;
+        return Buttons[index].IsPressureSensitive;
     }
     /// <summary>
     /// Runs the base update before updating vibration.
@@ -322,7 +322,7 @@ internal sealed class OsxJoystick : HidDevice2, System.IDisposable, IControllerD
             for (i = 0; i < StickCount; i++) {
                 var stick = sticks[i];
                 if (stick == null) continue;
-                count += stick.ElementCount;
+                count += stick.AxisCount;
             }
             return count;
         }
@@ -354,7 +354,7 @@ internal sealed class OsxJoystick : HidDevice2, System.IDisposable, IControllerD
         if (queue == null) return;
         HidValue value = default(HidValue);
         while (queue.TryReadValue(ref value)) {
-            uint cookie = value.Length;
+            uint cookie = value.Cookie;
             int rawValue = value.IntegerValue;
             int stickIndex, elementIndex;
             HidElement element;
@@ -383,7 +383,7 @@ internal sealed class OsxJoystick : HidDevice2, System.IDisposable, IControllerD
                 if (found) {
                     // Pressure-sensitive buttons report a scaled value in 0..65536. Other buttons
                     // report 1 for any positive reading, else 0.
-                    if (button.IsSpecialUsage) elementChangeListener.ElementValueChanged_Button(this, buttonIndex, ScaleAxisValue(button, rawValue, true));
+                    if (button.IsPressureSensitive) elementChangeListener.ElementValueChanged_Button(this, buttonIndex, ScaleAxisValue(button, rawValue, true));
                     else elementChangeListener.ElementValueChanged_Button(this, buttonIndex, rawValue > 0 ? 1 : 0);
                 }
             }

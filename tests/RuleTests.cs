@@ -106,8 +106,8 @@ public class RuleTests {
         Assert.False(stick.TryAddElement(Element(12, 0xCD, 1, 0, 1)));
         Assert.Same(secondX, stick.XAxis);
         Assert.Equal(new[] { secondX, y, throttle, x, hat }, stick.GetAllElements());
-        Assert.Equal((4, 1), (stick.ElementCount, stick.PovCount));
-        Assert.True(Element(9, 1, 8, 0, 0).IsSpecialUsage);
+        Assert.Equal((4, 1), (stick.AxisCount, stick.PovCount));
+        Assert.True(Element(9, 1, 8, 0, 0).IsPressureSensitive);
         Assert.Equal(255, Element(9, 1, 8, 0, 0).LogicalMax);
     }
 
