@@ -216,15 +216,13 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
     /// event whose source matches no joystick is released without being applied.
     /// </summary>
     private void ProcessEventQueue() {
-        object lockObject;
-        System.Threading.Monitor.Enter(lockObject = queueLock);
-        try {
+        lock (queueLock) {
             while (eventQueue.Count > 0) {
                 PooledInputEvent queuedEvent = eventQueue.Dequeue();
                 for (int i = 0; i < joystickCount; i++) {
                     // Events are matched by reference to the native device object, so events from
                     // a device replaced in a rebuild find no target.
-                    if (ReferenceEquals(joysticks[i].nativeJoystick, queuedEvent.rawEvent)) {
+                    if (ReferenceEquals(joysticks[i].nativeJoystick, queuedEvent.Source)) {
                         joysticks[i].SetStickValue((StickAxisKind)queuedEvent.Kind, queuedEvent.Index, queuedEvent.SubIndex, queuedEvent.Value, queuedEvent.Timestamp);
                         break;
                     }
@@ -232,8 +230,6 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
                 // Every dequeued event goes back to the pool whether or not it was applied.
                 PooledInputEvent.Release(queuedEvent);
             }
-        } finally {
-            System.Threading.Monitor.Exit(lockObject);
         }
     }
     private void UpdateJoysticks() {
@@ -264,11 +260,11 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             // Both passes run because they accept different matches. The first pass needs a match
             // score of 2 and calls GetMatchScore with exactMatch set to true. The second needs
             // only 1 and calls it with exactMatch set to false.
-            CopyStateFromPrevious(count, current, previousCount, previous, JoystickRegistry.MatchMode.Loose);
             CopyStateFromPrevious(count, current, previousCount, previous, JoystickRegistry.MatchMode.Strict);
+            CopyStateFromPrevious(count, current, previousCount, previous, JoystickRegistry.MatchMode.Loose);
         }
-        AssignIdsFromRegistry(count, current, JoystickRegistry.MatchMode.Loose);
         AssignIdsFromRegistry(count, current, JoystickRegistry.MatchMode.Strict);
+        AssignIdsFromRegistry(count, current, JoystickRegistry.MatchMode.Loose);
         for (int i = 0; i < count; i++) {
             ManagedJoystick joystick = current[i];
             if (joystick == null || joystick.inputManagerId >= 0) {
@@ -329,10 +325,10 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
     /// current list is skipped, so no rewiredId is handed to two joysticks.
     /// </summary>
     private void CopyStateFromPrevious(int count, System.Collections.Generic.List<ManagedJoystick> current, int previousCount, System.Collections.Generic.List<ManagedJoystick> previous, JoystickRegistry.MatchMode mode) {
-        // GetMatchScore only ever returns 0 or 2. So in Loose mode a joystick passes only on a
-        // full match, and Strict mode accepts the same scores under the other exactMatch setting.
-        int requiredScore = (mode == JoystickRegistry.MatchMode.Loose) ? 2 : 1;
-        bool looseMatch = mode == JoystickRegistry.MatchMode.Loose;
+        // GetMatchScore only ever returns 0 or 2. So in Strict mode a joystick passes only on a
+        // full match, and Loose mode accepts the same scores under the other exactMatch setting.
+        int requiredScore = (mode == JoystickRegistry.MatchMode.Strict) ? 2 : 1;
+        bool exactMatch = mode == JoystickRegistry.MatchMode.Strict;
         for (int k = 0; k < count; k++) {
             ManagedJoystick joystick = current[k];
             if (joystick == null || joystick.inputManagerId >= 0) {
@@ -346,7 +342,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
                 if (ContainsRewiredId(current, previousJoystick.rewiredId)) {
                     continue;
                 }
-                if (joystick.GetMatchScore(previousJoystick, looseMatch) < requiredScore) {
+                if (joystick.GetMatchScore(previousJoystick, exactMatch) < requiredScore) {
                     continue;
                 }
                 // CopyStateFrom sets this joystick's rewiredId, so the ContainsRewiredId check
@@ -487,13 +483,9 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
         if (!Rewired.ReInput.applicationRunInBackground && !Rewired.ReInput.IsInputAllowed(Rewired.ControllerType.Joystick)) {
             return;
         }
-        object lockObject;
-        System.Threading.Monitor.Enter(lockObject = queueLock);
-        try {
+        lock (queueLock) {
             // Each event is stamped with the time it was received, not the time it is applied.
             eventQueue.Enqueue(PooledInputEvent.Create(source, kind, index, subIndex, value, Rewired.ReInput.realTime));
-        } finally {
-            System.Threading.Monitor.Exit(lockObject);
         }
     }
     /// <summary>
@@ -509,14 +501,10 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
         SystemDeviceDisconnected();
     }
     private void ClearEventQueue() {
-        object lockObject;
-        System.Threading.Monitor.Enter(lockObject = queueLock);
-        try {
+        lock (queueLock) {
             while (eventQueue.Count > 0) {
                 PooledInputEvent.Release(eventQueue.Dequeue());
             }
-        } finally {
-            System.Threading.Monitor.Exit(lockObject);
         }
     }
     /// <summary>
@@ -526,12 +514,8 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
     /// </summary>
     private void OnApplicationFocusChanged(bool hasFocus) {
         if (!hasFocus && !Rewired.ReInput.applicationRunInBackground && !Rewired.ReInput.IsInputAllowed(Rewired.ControllerType.Joystick)) {
-            object lockObject;
-            System.Threading.Monitor.Enter(lockObject = queueLock);
-            try {
+            lock (queueLock) {
                 ClearEventQueue();
-            } finally {
-                System.Threading.Monitor.Exit(lockObject);
             }
         }
     }
@@ -842,7 +826,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             }
             for (int b = 0; b < hardwareButtonCount; b++) {
                 if (buttons[b] != null) {
-                    buttons[b].SetUpdateLoop2(updateLoop);
+                    buttons[b].SetUpdateLoop(updateLoop);
                 }
             }
         }
@@ -1359,8 +1343,6 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             Rewired.Data.Mapping.HardwareJoystickMap.Platform_OSX_Base osxMap = hardwareMap.map as Rewired.Data.Mapping.HardwareJoystickMap.Platform_OSX_Base;
             if (osxMap == null) {
                 for (int g = 0; g < count; g++) {
-                    // Ids found for the current devices are written back into the registry so that
-                    // later reconnects can find them again.
                     result[g] = new ButtonState(false);
                 }
                 return result;
@@ -1744,8 +1726,8 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             /// which would be 0.
             /// </summary>
             public StickData(HidDeviceElements stick) {
-                hasXAxis = !(stick.XAxis == null);
-                hasYAxis = !(stick.YAxis == null);
+                hasXAxis = stick.XAxis != null;
+                hasYAxis = stick.YAxis != null;
                 otherAxisCount = stick.OtherAxisCount;
                 hatCount = stick.PovCount;
                 if (otherAxisCount > 0) {
@@ -1858,7 +1840,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
                 pressureValue = other.pressureValue;
                 loopSet = other.loopSet;
             }
-            public void SetUpdateLoop2(Rewired.UpdateLoopType updateLoop) {
+            public void SetUpdateLoop(Rewired.UpdateLoopType updateLoop) {
                 loopSet.SetUpdateLoop(updateLoop);
             }
             public void ClearPressedThisFrame() {
@@ -1919,7 +1901,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             }
             int count = records.Count;
             for (int f = 0; f < count; f++) {
-                if (!records[f].IsSameDevice(joystick, MatchMode.Loose, true)) {
+                if (!records[f].IsSameDevice(joystick, MatchMode.Strict, true)) {
                     continue;
                 }
                 JoystickRecord record = records[f];
@@ -1943,7 +1925,6 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             Append(joystick);
         }
         public void Append(ManagedJoystick joystick) {
-            System.Collections.Generic.List<JoystickRecord> list = records;
             JoystickRecord record = new JoystickRecord();
             record.RewiredId = joystick.rewiredId;
             record.InputManagerId = joystick.inputManagerId;
@@ -1959,7 +1940,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             record.HardwareVersion = joystick.nativeJoystick.Version;
             record.PlatformId = joystick.nativeJoystick.InternalId;
             record.ConnectionType = joystick.nativeJoystick.ConnectionType;
-            list.Add(record);
+            records.Add(record);
             RemoveDuplicates(joystick.rewiredId, records.Count - 1);
         }
         public bool ContainsMatch(ManagedJoystick joystick, MatchMode mode) {
@@ -2007,8 +1988,8 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             public Rewired.HID.DeviceConnectionType ConnectionType;
             /// <summary>
             /// Equal rewiredIds match right away. Otherwise layout and connection type must agree.
-            /// Loose mode also compares the serial number, while Strict mode leaves it out, so
-            /// Strict accepts more devices.
+            /// Strict mode also compares the serial number, while Loose mode leaves it out, so
+            /// Loose accepts more devices.
             /// </summary>
             public bool IsSameDevice(ManagedJoystick joystick, MatchMode mode, bool requireSameId) {
                 if (joystick.rewiredId == RewiredId) {
@@ -2032,7 +2013,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
                 if (ConnectionType != joystick.nativeJoystick.ConnectionType) {
                     return false;
                 }
-                if (mode == MatchMode.Loose) {
+                if (mode == MatchMode.Strict) {
                     if (VendorId != joystick.nativeJoystick.VendorId) {
                         return false;
                     }
@@ -2053,7 +2034,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
                     }
                     return true;
                 }
-                if (mode == MatchMode.Strict) {
+                if (mode == MatchMode.Loose) {
                     if (VendorId != joystick.nativeJoystick.VendorId) {
                         return false;
                     }
@@ -2075,8 +2056,8 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
             }
         }
         public enum MatchMode : int {
-            Loose = 0,
-            Strict = 1,
+            Strict = 0,
+            Loose = 1,
         }
     }
     /// <summary>
@@ -2088,7 +2069,7 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
         /// Matches the initial capacity of the event queue.
         /// </summary>
         private const int PoolSize = 24;
-        public JoystickEventSource rawEvent;
+        public JoystickEventSource Source;
         public int Kind;
         public int Index;
         public int SubIndex;
@@ -2099,15 +2080,12 @@ internal class JoystickInputManager : Rewired.PlatformInputManager {
         private PooledInputEvent() {
         }
         static PooledInputEvent() {
-            int size = PoolSize;
-            if (factory == null) {
-                factory = new System.Func<PooledInputEvent>(CreateInstance);
-            }
-            pool = new Rewired.Utils.Classes.Utility.ObjectPool<PooledInputEvent>(size, factory, null);
+            factory = new System.Func<PooledInputEvent>(CreateInstance);
+            pool = new Rewired.Utils.Classes.Utility.ObjectPool<PooledInputEvent>(PoolSize, factory, null);
         }
         public static PooledInputEvent Create(JoystickEventSource source, int kind, int index, int subIndex, int value, double timestamp) {
             PooledInputEvent item = pool.Get();
-            item.rawEvent = source;
+            item.Source = source;
             item.Kind = kind;
             item.Index = index;
             item.SubIndex = subIndex;
