@@ -552,7 +552,7 @@ internal sealed class HidDevice : IDisposable, IControllerDeviceInfo
             return;
         }
 
-        uint options = _seizeRequested ? 1u : 0u;
+        uint options = _seizeRequested ? (uint)HidNative.HidOpenOptions.SeizeDevice : HidNative.NoOptions;
         if (!Open(options))
         {
             Logger.LogError("Error opening HID device! This device will not function.");
@@ -685,7 +685,7 @@ internal sealed class HidDevice : IDisposable, IControllerDeviceInfo
             IntPtr[] elementRefs = null;
             // The copied array is owned here and released once the element references have been
             // taken out of it.
-            IntPtr elementsArray = HidNative.IOHIDDeviceCopyMatchingElements(_deviceRef, IntPtr.Zero, 0u);
+            IntPtr elementsArray = HidNative.IOHIDDeviceCopyMatchingElements(_deviceRef, IntPtr.Zero, HidNative.NoOptions);
             // The result must be a non-null array of the expected CoreFoundation type before it is
             // read.
             if (elementsArray == IntPtr.Zero || (int)CoreFoundationNative2.CFGetTypeID(elementsArray) != (int)CoreFoundationNative2.CFArrayGetTypeID())
@@ -902,7 +902,7 @@ internal sealed class HidDevice : IDisposable, IControllerDeviceInfo
 
     private bool Open()
     {
-        return Open(0u);
+        return Open(HidNative.NoOptions);
     }
 
     /// <summary>
@@ -944,7 +944,7 @@ internal sealed class HidDevice : IDisposable, IControllerDeviceInfo
         {
             if ((int)HidNative.IOHIDDeviceGetTypeID() == (int)CoreFoundationNative2.CFGetTypeID(_deviceRef))
             {
-                HidNative.IOHIDDeviceClose(_deviceRef, 0u);
+                HidNative.IOHIDDeviceClose(_deviceRef, HidNative.NoOptions);
             }
         }
         catch

@@ -3,10 +3,11 @@ using System.Collections.Generic;
 using Rewired;
 using Rewired.HID;
 using Rewired.HID.Drivers;
+using GenericDesktopUsage = HidUsageMapper.GenericDesktop.GenericDesktopUsage;
 
 internal sealed partial class HidDeviceManager : IDisposable, IElementChangeListener {
     private HidDevice2[] devices;
-    private int dCount;
+    private int deviceCount;
     private readonly bool useCustomDrivers;
     private readonly ElementChangedCallback joystickElementChangedCallback;
     private readonly AttachedCallback joystickAttachedCallback;
@@ -17,7 +18,7 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangeList
     }
 
     public int JoystickCount {
-        get { return this.dCount; }
+        get { return this.deviceCount; }
     }
 
     public HidDeviceManager(bool useCustomDrivers, ElementChangedCallback joystickElementChangedCallback, AttachedCallback joystickAttachedCallback, DetachedCallback joystickDetachedCallback) {
@@ -35,17 +36,17 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangeList
             // Start listening to each device that was not known before.
             var connectedDevices = new List<HidDevice2>();
             foreach (HidDevice2 device in existingDevices) {
-                bool dIndex = true;
-                foreach (var deviceIndex in previousDevices) {
+                bool isNew = true;
+                foreach (var previousDevice in previousDevices) {
                     // Comparison is by reference, so only wrappers newly built in
                     // GetExistingDevices get the listener and start listening. Reused wrappers are
                     // already listening.
-                    if (deviceIndex == device) {
-                        dIndex = false;
+                    if (previousDevice == device) {
+                        isNew = false;
                         break;
                     }
                 }
-                if (dIndex) {
+                if (isNew) {
                     device.SetElementChangedDelegate(this);
                     device.StartListening();
                 }
@@ -81,12 +82,12 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangeList
     public void UpdateAllValues() {
         // The count is read once, so the loop is bounded by the array that was current when
         // polling began.
-        int length = this.dCount;
+        int length = this.deviceCount;
         for (int i = 0; i < length; i++) {
-            HidDevice2 dii = this.devices[i];
-            if (dii == null)
+            HidDevice2 device = this.devices[i];
+            if (device == null)
                 continue;
-            dii.UpdateValueOfAllElements();
+            device.UpdateValueOfAllElements();
         }
     }
 
@@ -106,31 +107,31 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangeList
     /// The second callback argument encodes the element kind: 0 X axis, 1 Y axis, 2 other axis, 3
     /// POV, 4 button.
     /// </summary>
-    public void ElementValueChanged_XAxis(JoystickEventSource pollingInfo, int selector, int value) {
+    public void ElementValueChanged_XAxis(JoystickEventSource joystick, int stickIndex, int value) {
         if (joystickElementChangedCallback != null) {
-            joystickElementChangedCallback(pollingInfo, 0, selector, 0, value);
+            joystickElementChangedCallback(joystick, 0, stickIndex, 0, value);
         }
     }
-    public void ElementValueChanged_YAxis(JoystickEventSource pollingInfo, int selector, int value) {
+    public void ElementValueChanged_YAxis(JoystickEventSource joystick, int stickIndex, int value) {
         if (joystickElementChangedCallback != null) {
-            joystickElementChangedCallback(pollingInfo, 1, selector, 0, value);
+            joystickElementChangedCallback(joystick, 1, stickIndex, 0, value);
         }
     }
-    public void ElementValueChanged_OtherAxis(JoystickEventSource pollingInfo, int selector, int min, int value) {
+    public void ElementValueChanged_OtherAxis(JoystickEventSource joystick, int stickIndex, int elementIndex, int value) {
         if (joystickElementChangedCallback != null) {
-            joystickElementChangedCallback(pollingInfo, 2, selector, min, value);
+            joystickElementChangedCallback(joystick, 2, stickIndex, elementIndex, value);
         }
     }
-    public void ElementValueChanged_Pov(JoystickEventSource pollingInfo, int selector, int min, int value) {
+    public void ElementValueChanged_Pov(JoystickEventSource joystick, int stickIndex, int elementIndex, int value) {
         if (joystickElementChangedCallback != null) {
-            joystickElementChangedCallback(pollingInfo, 3, selector, min, value);
+            joystickElementChangedCallback(joystick, 3, stickIndex, elementIndex, value);
         }
     }
-    public void ElementValueChanged_Button(JoystickEventSource pollingInfo, int selector, int value) {
+    public void ElementValueChanged_Button(JoystickEventSource joystick, int buttonIndex, int value) {
         if (joystickElementChangedCallback != null) {
-            // For buttons the selector is passed in the min position and the selector slot is 0.
+            // For buttons the index is passed in the element position and the stick slot is 0.
             // The order differs from the axis callbacks.
-            joystickElementChangedCallback(pollingInfo, 4, 0, selector, value);
+            joystickElementChangedCallback(joystick, 4, 0, buttonIndex, value);
         }
     }
 
@@ -183,9 +184,9 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangeList
     private List<HidDevice> DiscoverDevices() {
         ControllerDeviceFilter.EnsureInitialized();
         // Generic desktop page: joysticks, gamepads and multi-axis controllers.
-        List<HidDevice> joysticks = FindDevicesByUsage(1u, 4u, false);
-        List<HidDevice> gamepads = FindDevicesByUsage(1u, 5u, false);
-        List<HidDevice> multiAxisControllers = FindDevicesByUsage(1u, 8u, false);
+        List<HidDevice> joysticks = FindDevicesByUsage(HidUsageMapper.GenericDesktopPage, (uint)GenericDesktopUsage.Joystick, false);
+        List<HidDevice> gamepads = FindDevicesByUsage(HidUsageMapper.GenericDesktopPage, (uint)GenericDesktopUsage.Gamepad, false);
+        List<HidDevice> multiAxisControllers = FindDevicesByUsage(HidUsageMapper.GenericDesktopPage, (uint)GenericDesktopUsage.MultiAxisController, false);
         var deviceInterfaces = new List<DeviceInterface>();
         RemoveDuplicateDevices(joysticks, deviceInterfaces);
         RemoveDuplicateDevices(gamepads, deviceInterfaces);
@@ -329,14 +330,14 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangeList
             if (useCustomDrivers) {
                 int driverId = HIDDeviceDriver.FindDriverId(device.HidVendorId, device.ControllerId);
                 if (driverId >= 0) {
-                    var jHandler = new HidOutputReportHandler(device.SendOutputReport);
+                    var outputReportHandler = new HidOutputReportHandler(device.SendOutputReport);
                     // The device is switched to custom mode before the driver is built. If a later
                     // step throws, the mode is reset to Standard further down.
                     device.Mode = HidDevice.OperatingMode.Custom;
 
-                    var newDevice = HIDDeviceDriver.GetDriver(driverId, new HIDDeviceDriver.InitArgs(ReInput.configVars.updateLoop, device.ConnectionType, 65535, -65535, -1, 4500, device.InputReportSize, device.OutputReportSize, device.SendOutputReport, jHandler.WriteReport));
-                    if (newDevice != null) {
-                        var joystick = IDeviceElementNames.Create(device, newDevice, jHandler);
+                    var driver = HIDDeviceDriver.GetDriver(driverId, new HIDDeviceDriver.InitArgs(ReInput.configVars.updateLoop, device.ConnectionType, 65535, -65535, -1, 4500, device.InputReportSize, device.OutputReportSize, device.SendOutputReport, outputReportHandler.WriteReport));
+                    if (driver != null) {
+                        var joystick = IDeviceElementNames.Create(device, driver, outputReportHandler);
                         if (joystick == null) {
                             // Throwing here lands in the catch, which falls through to the standard
                             // OsxJoystick path for a joystick and returns null for anything else.
@@ -369,32 +370,32 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangeList
         if (this.devices == connectedDevices)
             return;
         this.devices = connectedDevices;
-        // JoystickCount is always the length of the current array, so loops bounded by dCount stay
+        // JoystickCount is always the length of the current array, so loops bounded by deviceCount stay
         // inside devices.
-        this.dCount = this.Joysticks.Length;
+        this.deviceCount = this.Joysticks.Length;
     }
 
-    private int FindDeviceIndex(JoystickEventSource pollingInfo) {
+    private int FindDeviceIndex(JoystickEventSource joystick) {
         if (devices == null) {
             return -1;
         }
-        int length = this.dCount;
+        int length = this.deviceCount;
         for (int i = 0; i < length; i++) {
-            if (devices[i] == pollingInfo) {
+            if (devices[i] == joystick) {
                 return i;
             }
         }
         return -1;
     }
 
-    private int FindDeviceIndex(HidDevice2[] devices, System.Guid productIdentifier, uint deviceId) {
+    private int FindDeviceIndex(HidDevice2[] devices, System.Guid classGuid, uint deviceId) {
         if (devices != null) {
             int length = devices.Length;
             for (int i = 0; i < length; i++) {
-                var dII = devices[i];
-                if (dII == null)
+                var device = devices[i];
+                if (device == null)
                     continue;
-                if (dII.ClassGuid == productIdentifier && dII.DeviceId == deviceId) {
+                if (device.ClassGuid == classGuid && device.DeviceId == deviceId) {
                     return i;
                 }
             }
@@ -410,7 +411,7 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangeList
     }
 
     private void DisposeAllDevicesInternal() {
-        int length = this.dCount;
+        int length = this.deviceCount;
         for (int i = 0; i < length; i++) {
             var device = this.devices[i];
             if (device == null)
@@ -420,7 +421,7 @@ internal sealed partial class HidDeviceManager : IDisposable, IElementChangeList
         // Clearing the array makes later refreshes and FindDeviceIndex behave as if no devices had
         // been seen.
         this.devices = null;
-        this.dCount = (int)0;
+        this.deviceCount = 0;
     }
 
     ~HidDeviceManager() {

@@ -4,6 +4,7 @@ using Rewired.Utils;
 using Rewired.Utils.Attributes;
 using Rewired.Utils.Classes.Utility;
 using System.Runtime.InteropServices;
+using GenericDesktopUsage = HidUsageMapper.GenericDesktop.GenericDesktopUsage;
 
 internal sealed class HidDeviceMonitor : IDisposable {
 
@@ -108,7 +109,7 @@ internal sealed class HidDeviceMonitor : IDisposable {
         if (_didSetup) return;
 
         // Create the IOHIDManager
-        _manager = HidNative.IOHIDManagerCreate(CoreFoundationNative2.kCFAllocatorDefault, 0);
+        _manager = HidNative.IOHIDManagerCreate(CoreFoundationNative2.kCFAllocatorDefault, HidNative.NoOptions);
 
         do {
             criterion = CoreFoundationNative2.CFArrayCreateMutable(CoreFoundationNative2.kCFAllocatorDefault, (NativeIndex)0, CoreFoundationNative2.kCFTypeArrayCallBacks);
@@ -118,7 +119,7 @@ internal sealed class HidDeviceMonitor : IDisposable {
             }
 
             // Filter for joysticks
-            criteria = _CreateDictionary(1, 4);
+            criteria = _CreateDictionary(HidUsageMapper.GenericDesktopPage, (uint)GenericDesktopUsage.Joystick);
             if (criteria == System.IntPtr.Zero) {
                 Logger.LogError("Failed to create joystick dictionary.");
             } else {
@@ -129,7 +130,7 @@ internal sealed class HidDeviceMonitor : IDisposable {
             }
 
             // Filter for gamepads
-            criteria = _CreateDictionary(1, 5);
+            criteria = _CreateDictionary(HidUsageMapper.GenericDesktopPage, (uint)GenericDesktopUsage.Gamepad);
             if (criteria == System.IntPtr.Zero) {
                 Logger.LogError("Failed to create gamepad dictionary.");
             } else {
@@ -138,7 +139,7 @@ internal sealed class HidDeviceMonitor : IDisposable {
             }
 
             // Filter for multi-axis controllers
-            criteria = _CreateDictionary(1, 8);
+            criteria = _CreateDictionary(HidUsageMapper.GenericDesktopPage, (uint)GenericDesktopUsage.MultiAxisController);
             if (criteria == System.IntPtr.Zero) {
                 Logger.LogError("Failed to create multi-axis controller dictionary.");
             } else {
@@ -169,7 +170,7 @@ internal sealed class HidDeviceMonitor : IDisposable {
         HidNative.IOHIDManagerScheduleWithRunLoop(_manager, _runloop, CoreFoundationNative2.kCFRunLoopDefaultMode);
 
         // Open the IOHIDManager
-        HidNative.IOHIDManagerOpen(_manager, 0);
+        HidNative.IOHIDManagerOpen(_manager, HidNative.NoOptions);
         // Setup is marked done only after open, so a second call to _CreateIOHIDManager returns
         // early and does not create a second manager.
         _didSetup = true;
@@ -182,7 +183,7 @@ internal sealed class HidDeviceMonitor : IDisposable {
     private void _ReleaseIOHIDManager() {
         if (_didSetup) {
             // Close IOHIDManager
-            HidNative.IOHIDManagerClose(_manager, 0);
+            HidNative.IOHIDManagerClose(_manager, HidNative.NoOptions);
         }
 
         // Clear callbacks

@@ -7,37 +7,7 @@ using System;
 /// thread that calls Start. Start and Stop do nothing when the device reference is zero.
 /// </summary>
 internal sealed class HidInputReader : IDisposable {
-    public event InputReportHandler InputReportReceived
-    {
-      add
-      {
-        // Lock-free subscribe: the combined delegate is published only if no other thread changed
-        // the field since it was read, otherwise the loop retries with the newer value.
-        InputReportHandler handler = inputReportReceived;
-        while(true)
-        {
-          InputReportHandler previous = handler;
-          InputReportHandler combined = (InputReportHandler) System.Delegate.Combine(previous, value);
-          handler = System.Threading.Interlocked.CompareExchange<InputReportHandler>(ref inputReportReceived, combined, previous);
-          if((object) handler == (object) previous)
-            break;
-        }
-      }
-      remove
-      {
-        // Lock-free unsubscribe, retried until the compare-exchange sees the value it started
-        // from.
-        InputReportHandler handler = inputReportReceived;
-        InputReportHandler previous;
-        do
-        {
-          previous = handler;
-          InputReportHandler remaining = (InputReportHandler) System.Delegate.Remove(previous, value);
-          handler = System.Threading.Interlocked.CompareExchange<InputReportHandler>(ref inputReportReceived, remaining, previous);
-        }
-        while((object) handler != (object) previous);
-      }
-    }
+    public event InputReportHandler InputReportReceived;
 
 
     /// <summary>
@@ -268,7 +238,7 @@ internal sealed class HidInputReader : IDisposable {
             return;
         }
 
-        if(type != 0) {
+        if(type != HidReportKind.Input) {
             return;
         }
 
@@ -288,7 +258,7 @@ internal sealed class HidInputReader : IDisposable {
 
         // The handler is read once into a local so a concurrent unsubscribe cannot null it between
         // the check and the call.
-        InputReportHandler handler = reader.inputReportReceived;
+        InputReportHandler handler = reader.InputReportReceived;
 
         if(handler == null) {
             return;
@@ -339,6 +309,5 @@ internal sealed class HidInputReader : IDisposable {
     private HidNative.InputReportCallback inputReportCallback;
     private bool isRunning;
     public delegate void InputReportHandler(uint reportId, IntPtr report, int reportLength, double timestamp);
-    private InputReportHandler inputReportReceived;
     private bool disposed;
 }

@@ -51,7 +51,7 @@ static internal class HidNative
     public const uint NoOptions = 0;
 
     /// <summary>
-    /// Key shared by SetDeviceQueueRefProperty and ReadDeviceIntProperty; both must use the same
+    /// Key shared by SetDeviceQueueRefProperty and ReadDeviceQueueRefProperty; both must use the same
     /// name.
     /// </summary>
     public const string QueueRefKeyName = "DeviceQueueRef";
@@ -476,7 +476,7 @@ static internal class HidNative
 
     /// <summary>
     /// Stores a queue pointer on the device as a number property under QueueRefKeyName, so
-    /// ReadDeviceIntProperty can recover it from the device alone. Both methods must take the same
+    /// ReadDeviceQueueRefProperty can recover it from the device alone. Both methods must take the same
     /// Is64Bit branch, since one branch writes SInt64 and the other SInt32.
     /// </summary>
     public static void SetDeviceQueueRefProperty(System.IntPtr device, System.IntPtr queueRef)
@@ -519,7 +519,7 @@ static internal class HidNative
     /// Reverses SetDeviceQueueRefProperty. A missing or non-number property leaves value at 0, so
     /// the result is IntPtr.Zero. The success flag of the Try call is not consulted.
     /// </summary>
-    public static System.IntPtr ReadDeviceIntProperty(System.IntPtr device)
+    public static System.IntPtr ReadDeviceQueueRefProperty(System.IntPtr device)
     {
         long value;
         CfString key = new CfString(QueueRefKeyName);

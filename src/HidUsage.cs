@@ -8,34 +8,33 @@ using Rewired.Utils;
 /// </summary>
 internal sealed class HidUsage {
 
-    private ushort _axisId1;
-    private ushort _axisId2;
+    private ushort _usagePage;
+    private ushort _usageId;
 
-    public static HidUsage Create(ushort a, ushort b) {
-        return new HidUsage(a, b);
+    public static HidUsage Create(ushort usagePage, ushort usageId) {
+        return new HidUsage(usagePage, usageId);
     }
 
     ///<summary>Constructs a HidUsage from a usage page and usage id.</summary>
     public HidUsage(ushort usagePage, ushort usageId) {
-        _axisId1 = usagePage;
-        _axisId2 = usageId;              
+        _usagePage = usagePage;
+        _usageId = usageId;
     }
 
     ///<summary>Returns the the usage page.</summary>
     public ushort UsagePage {
-        get { return _axisId1; }
+        get { return _usagePage; }
     }
 
     ///<summary>Returns the the usage id.</summary>
     public ushort UsageId {
-        get { return _axisId2; }
+        get { return _usageId; }
     }
 
     ///<summary>Gets the usage name.</summary>
     public string UsageName {
         get {
-            UsageTable identifier = UsageTable.Instance;
-            return identifier.GetUsageName(_axisId1, _axisId2);
+            return UsageTable.Instance.GetUsageName(_usagePage, _usageId);
         }
     }
 
@@ -43,7 +42,7 @@ internal sealed class HidUsage {
     public string Description {
         // Hex formatting keeps the raw codes visible when no name is known, e.g. page 1, usage 48
         // gives "X (0x1 : 0x30)".
-        get { return string.Format("{0} (0x{1:X} : 0x{2:X})", UsageName, _axisId1, _axisId2); }
+        get { return string.Format("{0} (0x{1:X} : 0x{2:X})", UsageName, _usagePage, _usageId); }
     }
 
     ///<summary>Gets a description of the usage.</summary>
@@ -52,8 +51,8 @@ internal sealed class HidUsage {
     }
 
     ///<summary>Determines if the usage corresponds to the supplied usage page and usage id.</summary>
-    public bool Matches(ushort a, ushort b) {                        
-        return _axisId1 == a && _axisId2 == b;           
+    public bool Matches(ushort usagePage, ushort usageId) {
+        return _usagePage == usagePage && _usageId == usageId;
     }
 }
 
@@ -100,7 +99,7 @@ internal sealed class UsageTable {
 
                     // A known page with an unlisted usage returns the bare decimal id, e.g. "9",
                     // unlike the unknown-page text.
-                    return usage.ToString();;
+                    return usage.ToString();
                 }
             }
         }

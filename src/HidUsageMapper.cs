@@ -12,18 +12,18 @@ public const ushort ConsumerPage=12;
 /// Returns true only for usages that the per-page table lists as axes; unknown pages and unlisted
 /// usages return false. The button page has no case, so a button-page usage is never an axis.
 /// </summary>
-public static bool IsAxisUsage(ushort a,ushort b){
-switch(a){
+public static bool IsAxisUsage(ushort usagePage,ushort usage){
+switch(usagePage){
 case GenericDesktopPage:
- return GenericDesktop.IsAxis(b);
+ return GenericDesktop.IsAxis(usage);
 case SimulationPage:
- return SimulationControls.IsSimulationAxis(b);
+ return SimulationControls.IsSimulationAxis(usage);
 case GamePage:
- return GameControls.IsGameAxis(b);
+ return GameControls.IsGameAxis(usage);
 case ConsumerPage:
  // The consumer page never yields an axis, because NoAxisUsage returns false for every usage;
  // consumer elements can only classify as buttons.
- return ConsumerControls.NoAxisUsage(b);
+ return ConsumerControls.NoAxisUsage(usage);
 default:
  return false;
 }
@@ -32,20 +32,20 @@ default:
 /// An element may be both an axis and a button only if both tables list it; the tables shown keep
 /// the axis and button sets apart on every page.
 /// </summary>
-public static bool IsButtonUsage(ushort a,ushort b){
-switch(a){
+public static bool IsButtonUsage(ushort usagePage,ushort usage){
+switch(usagePage){
 case GenericDesktopPage:
- return GenericDesktop.IsButton(b);
+ return GenericDesktop.IsButton(usage);
 case SimulationPage:
- return SimulationControls.IsSimulationButton(b);
+ return SimulationControls.IsSimulationButton(usage);
 case GamePage:
- return GameControls.IsGameButton(b);
+ return GameControls.IsGameButton(usage);
 case ButtonPage:
  // Every usage on the button page is a button, with no range check, so usage 0 and usage 65535
  // both return true here.
  return true;
 case ConsumerPage:
- return ConsumerControls.IsConsumerButton(b);
+ return ConsumerControls.IsConsumerButton(usage);
 default:
  return false;
 }
@@ -55,8 +55,8 @@ default:
 /// is mappable but not an input page, while the button and consumer pages are input pages but not
 /// mappable.
 /// </summary>
-public static bool IsMappablePage(ushort a){
-if(a==GenericDesktopPage||a==SimulationPage||a==GamePage){
+public static bool IsMappablePage(ushort usagePage){
+if(usagePage==GenericDesktopPage||usagePage==SimulationPage||usagePage==GamePage){
 return true;
 }
 return false;
@@ -65,8 +65,8 @@ return false;
 /// Membership here does not depend on IsAxisUsage or IsButtonUsage, so a page can pass this test
 /// while most of its usages classify as neither.
 /// </summary>
-public static bool IsInputPage(ushort a){
-if(a==ButtonPage||a==ConsumerPage||a==SimulationPage||a==GamePage){
+public static bool IsInputPage(ushort usagePage){
+if(usagePage==ButtonPage||usagePage==ConsumerPage||usagePage==SimulationPage||usagePage==GamePage){
 return true;
 }
 return false;
@@ -75,13 +75,13 @@ return false;
 /// The page check runs first so that usage 57 on the simulation, game or consumer pages is not
 /// taken for a hat switch.
 /// </summary>
-public static bool IsHatSwitchUsage(ushort a,ushort b){
-if(a!=GenericDesktopPage){
+public static bool IsHatSwitchUsage(ushort usagePage,ushort usage){
+if(usagePage!=GenericDesktopPage){
 return false;
 }
 // Only usage 57 (0x39, GenericDesktopUsage.HatSwitch) on the generic desktop page counts as a hat
 // switch; the same number on any other page returns false.
-return b==57;
+return usage==(ushort)GenericDesktop.GenericDesktopUsage.HatSwitch;
 }
 [Rewired.CustomObfuscation(rename=false)][Rewired.CustomClassObfuscation(renamePrivateMembers=true,renamePubIntMembers=false)]public static class GenericDesktop {
 /// <summary>
@@ -205,8 +205,8 @@ public static class SimulationControls {
 /// Axis and button usages in this enum sit between 0xb0 and 0xd0 and do not overlap. An unlisted
 /// value such as 0xd1 is neither.
 /// </summary>
-public static bool IsSimulationAxis(ushort a){
-switch(a){
+public static bool IsSimulationAxis(ushort usage){
+switch(usage){
 case (ushort)SimulationUsage.Aileron:
 case (ushort)SimulationUsage.AileronTrim:
 case (ushort)SimulationUsage.AntiTorque:
@@ -240,8 +240,8 @@ default:
 /// Nine simulation usages classify as buttons; every other simulation value returns false from both
 /// methods.
 /// </summary>
-public static bool IsSimulationButton(ushort a){
-switch(a){
+public static bool IsSimulationButton(ushort usage){
+switch(usage){
 case (ushort)SimulationUsage.Autopilot:
 case (ushort)SimulationUsage.ChaffRelease:
 case (ushort)SimulationUsage.ElectronicCountermeasures:
@@ -296,13 +296,13 @@ RearBrake=0xd0,
 }
 }
 public static class ConsumerControls {
-public static bool NoAxisUsage(ushort a){
+public static bool NoAxisUsage(ushort usage){
 return false;
 }
-public static bool IsConsumerButton(ushort a){
+public static bool IsConsumerButton(ushort usage){
 // This is an explicit allow list. Enum members that are left out, such as Reserved54,
 // MediaPrevious, StopPlay, Usage186 and Usage224, return false even though the enum defines them.
-switch(a){
+switch(usage){
 case (ushort)ConsumerUsage.Microphone:
 case (ushort)ConsumerUsage.Headphone:
 case (ushort)ConsumerUsage.GraphicEqualizer:
@@ -752,8 +752,8 @@ public static class GameControls {
 /// Axis usages run from 0x21 to 0x29 in one unbroken range; BatteryStrength (0x20) is left out and
 /// returns false.
 /// </summary>
-public static bool IsGameAxis(ushort a){
-switch(a){
+public static bool IsGameAxis(ushort usage){
+switch(usage){
 case (ushort)GameUsage.WirelessChannel:
 case (ushort)GameUsage.WirelessId:
 case (ushort)GameUsage.DiscoverWirelessControl:
@@ -772,8 +772,8 @@ default:
 /// Button usages run from 0x2a to 0x36. Reserved55 (0x37) and Reserved57 (0x39) are defined in the
 /// enum but return false from both methods.
 /// </summary>
-public static bool IsGameButton(ushort a){
-switch(a){
+public static bool IsGameButton(ushort usage){
+switch(usage){
 case (ushort)GameUsage.Reserved42:
 case (ushort)GameUsage.Reserved43:
 case (ushort)GameUsage.Reserved44:

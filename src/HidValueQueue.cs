@@ -47,7 +47,7 @@ internal sealed class HidValueQueue : IDisposable {
         try {
             if (hidDeviceRef == IntPtr.Zero) throw new ArgumentNullException("hidDeviceRef");
 
-            queueRef = HidNative.IOHIDQueueCreate(CoreFoundationNative2.kCFAllocatorDefault, hidDeviceRef, (NativeIndex)(int)size, 0u);
+            queueRef = HidNative.IOHIDQueueCreate(CoreFoundationNative2.kCFAllocatorDefault, hidDeviceRef, (NativeIndex)(int)size, HidNative.NoOptions);
 
             if (queueRef != IntPtr.Zero) HidNative.SetDeviceQueueRefProperty(hidDeviceRef, queueRef);
         } catch {

@@ -61,7 +61,7 @@ internal sealed class OsxJoystick : HidDevice2, System.IDisposable, IControllerD
             var element = elements[i];
             uint usagePage = element.Usage.UsagePage;
             uint usage = element.Usage.UsageId;
-            if (usagePage == 1 && (usage == 4 || usage == 5 || usage == 8))
+            if (usagePage == HidUsageMapper.GenericDesktopPage && HidUsageMapper.GenericDesktop.IsJoystick((ushort)usage))
                 collections.Add(new System.Collections.Generic.List<HidElement> { element });
         }
     }
@@ -82,8 +82,8 @@ internal sealed class OsxJoystick : HidDevice2, System.IDisposable, IControllerD
                 ProcessElements(children);
                 continue;
             }
-            // Leaf elements with Generic Desktop usage 1 are skipped.
-            if (usagePage == 1 && usage == 1) continue;
+            // Leaf elements with Generic Desktop usage 1 (pointer) are skipped.
+            if (usagePage == HidUsageMapper.GenericDesktopPage && usage == (uint)HidUsageMapper.GenericDesktop.GenericDesktopUsage.Pointer) continue;
             if (stick.TryAddElement(element)) {
                 hasStickElements = true;
                 continue;
@@ -139,11 +139,11 @@ internal sealed class OsxJoystick : HidDevice2, System.IDisposable, IControllerD
         int min, max;
         value = element.ToUnsignedValue(value);
         if (!unsignedRange) {
-            min = -65536;
-            max = 65536;
+            min = StickLimits.MinAxisValue;
+            max = StickLimits.MaxAxisValue;
         } else {
-            min = 0;
-            max = 65536;
+            min = StickLimits.CenterAxisValue;
+            max = StickLimits.MaxAxisValue;
         }
         long logicalRange = element.LogicalMax - element.LogicalMin;
         int outputRange = max - min;
