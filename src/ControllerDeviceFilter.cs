@@ -40,7 +40,7 @@ internal static class ControllerDeviceFilter
         // ignored.
         if(count1 > 0) {
             // Ignore all device match except pid/vids listed
-            if(vendorId == (ushort)_valveVendorId) return false; // safety check - never ignore Valve devices
+            if(vendorId == _valveVendorId) return false; // safety check - never ignore Valve devices
             for(int i = 0; i < count1; i++) {
                 var pidVid = _ignoreDevicesExceptPidVids[i];
                 if(pidVid.productId == productId && pidVid.vendorId == vendorId) {

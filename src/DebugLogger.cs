@@ -11,29 +11,29 @@ internal static class DebugLogger {
         // A null message is replaced with an empty string, so only the "[OSXDEBUG] " prefix is
         // logged. Concatenation would give the same text without this step.
         if (message == null) {
-            message = (string.Empty);
+            message = string.Empty;
         }
 
         // Passing true as the second argument applies to all three methods, so changing it here
         // means changing it in DebugWarn and DebugError as well.
-        Rewired.Logger.Log(("[OSXDEBUG] " + message), (true));
+        Rewired.Logger.Log("[OSXDEBUG] " + message, true);
     }
 
     [System.Diagnostics.Conditional("OSXDEBUG")]
     public static void DebugWarn(object message) {
-        if (message == (null)) {
-            message = (string.Empty);
+        if (message == null) {
+            message = string.Empty;
         }
 
-        Rewired.Logger.LogWarning(("[OSXDEBUG] " + message), (true));
+        Rewired.Logger.LogWarning("[OSXDEBUG] " + message, true);
     }
 
     [System.Diagnostics.Conditional("OSXDEBUG")]
     public static void DebugError(object message) {
-        if (message == (null)) {
-            message = (string.Empty);
+        if (message == null) {
+            message = string.Empty;
         }
 
-        Rewired.Logger.LogError(("[OSXDEBUG] " + message), (true));
+        Rewired.Logger.LogError("[OSXDEBUG] " + message, true);
     }
 }

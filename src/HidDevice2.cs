@@ -114,7 +114,6 @@ internal abstract class HidDevice2 : System.IDisposable, IControllerDeviceInfo, 
 
         try
         {
-            this.HidDevice = hidDevice;
             if (this.HidDevice == null)
             {
                 // A null device is turned into an exception here so that it takes the same

@@ -96,14 +96,9 @@ internal sealed class HidElement {
     /// gives an empty result.
     /// </summary>
     public static List<HidElement> CreateElements(List<object> elements) {
-        Dictionary<string, object> element;
         List<HidElement> newElements = new List<HidElement>();
-        int i = 0;
-        while (i < elements.Count) {
-            element = (Dictionary<string, object>)elements[i];
-            HidElement hidElement = new HidElement(element);
-            newElements.Add(hidElement);
-            ++i;
+        for (int i = 0; i < elements.Count; i++) {
+            newElements.Add(new HidElement((Dictionary<string, object>)elements[i]));
         }
         return newElements;
     }
@@ -145,12 +140,9 @@ internal sealed class HidElement {
         // Each child is described with four more spaces of indent, so the nesting shows in the
         // output.
         int index = 0;
-        using (List<HidElement>.Enumerator enumerator = _children.GetEnumerator()) {
-            while (enumerator.MoveNext()) {
-                HidElement current = enumerator.Current;
-                str += current.DescribeWithIndent(indent + "Child element [" + index + "]", indent + "    ");
-                ++index;
-            }
+        foreach (HidElement child in _children) {
+            str += child.DescribeWithIndent(indent + "Child element [" + index + "]", indent + "    ");
+            ++index;
         }
         return str;
     }
@@ -171,12 +163,9 @@ internal sealed class HidElement {
         "elementRef = " + ElementRef + "\n" +
         "bitSize = " + ReportSize + "\n" +
         "unsignedMax = " + _unsignedMax + "\n";
-        using (List<HidElement>.Enumerator enumerator = _children.GetEnumerator()) {
-            while (enumerator.MoveNext()) {
-                HidElement current = enumerator.Current;
-                str += "\n";
-                str += current.ToString();
-            }
+        foreach (HidElement child in _children) {
+            str += "\n";
+            str += child.ToString();
         }
         return str;
     }
@@ -217,7 +206,6 @@ internal sealed class HidElement {
             _min = LogicalMin;
             _max = LogicalMax;
         }
-        return;
     }
 
     /// <summary>

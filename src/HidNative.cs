@@ -497,7 +497,6 @@ static internal class HidNative
         // is not finalized while IOKit may still read it.
         System.GC.KeepAlive(key);
         key.Dispose();
-        key = null;
     }
 
 
@@ -537,7 +536,6 @@ static internal class HidNative
         }
         System.GC.KeepAlive(key);
         key.Dispose();
-        key = null;
         return new System.IntPtr(value);
     }
 }

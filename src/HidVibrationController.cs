@@ -230,10 +230,10 @@ internal class HidVibrationController : ForceFeedbackDeviceBase, IForceFeedbackD
     private struct MotorPacket {
         public byte LeftMotor;
         public byte RightMotor;
-        public MotorPacket(byte _byte1, byte _byte2)
+        public MotorPacket(byte leftMotor, byte rightMotor)
         {
-            LeftMotor = _byte1;
-            RightMotor = _byte2;
+            LeftMotor = leftMotor;
+            RightMotor = rightMotor;
         }
     }
 

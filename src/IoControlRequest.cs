@@ -15,14 +15,14 @@ internal struct IoControlRequest {
     /// directly against native definitions.
     /// </summary>
     public override string ToString() {
-        string result = ("");
-        result += ((("dwSize = ") + (StructSize)) + ("\n"));
-        result += ((("dwCommand = ") + (Command)) + ("\n"));
-        result += ((("lpvInBuffer = ") + (InputBuffer)) + ("\n"));
-        result += ((("cbInBuffer = ") + (InputBufferSize)) + ("\n"));
-        result += ((("lpvOutBuffer = ") + (OutputBuffer)) + ("\n"));
+        string result = "";
+        result += "dwSize = " + StructSize + "\n";
+        result += "dwCommand = " + Command + "\n";
+        result += "lpvInBuffer = " + InputBuffer + "\n";
+        result += "cbInBuffer = " + InputBufferSize + "\n";
+        result += "lpvOutBuffer = " + OutputBuffer + "\n";
         // The last line has no trailing newline, unlike the five lines before it.
-        result += (("cbOutBuffer = ") + (OutputBufferSize));
+        result += "cbOutBuffer = " + OutputBufferSize;
         return result;
     }
 }

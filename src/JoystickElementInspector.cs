@@ -148,7 +148,7 @@ internal sealed class JoystickElementInspector: Rewired.Interfaces.IElementIdent
           } else {
             // Non-pressure-sensitive buttons read as all-or-nothing, so Pressure is only ever 0 or
             // 1 here.
-            IsPressed = value > 0 ? true : false;
+            IsPressed = value > 0;
             Pressure = IsPressed ? 1.0f : 0f;
           }
         }

@@ -23,13 +23,13 @@ internal class NamedResource {
 
     public string Name {
         get {
-            return (_name);
+            return _name;
         }
     }
 
     public bool IsMarked {
         get {
-            return (_marked);
+            return _marked;
         }
     }
 

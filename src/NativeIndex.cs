@@ -8,12 +8,12 @@ internal struct NativeIndex {
   public int AsInt32  {
     get {
       // On a 64-bit process ToInt32 throws when the value does not fit in 32 bits.
-      return ((IntPtr) pointer).ToInt32();
+      return pointer.ToInt32();
     }
   }
   public long AsInt64  {
     get {
-      return ((IntPtr) pointer).ToInt64();
+      return pointer.ToInt64();
     }
   }
   private NativeIndex(IntPtr value) {
@@ -21,7 +21,7 @@ internal struct NativeIndex {
   }
 
   public static implicit operator int (NativeIndex index) {
-    return ((IntPtr) index.pointer).ToInt32();
+    return index.pointer.ToInt32();
   }
 
   public static implicit operator NativeIndex(int value) {
@@ -29,7 +29,7 @@ internal struct NativeIndex {
   }
 
   public static implicit operator long (NativeIndex index) {
-    return ((IntPtr) index.pointer).ToInt64();
+    return index.pointer.ToInt64();
   }
   public override bool Equals(object obj) {
     if(obj == null) {
