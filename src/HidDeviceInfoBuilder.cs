@@ -1,8 +1,8 @@
 internal static class HidDeviceInfoBuilder
 {
-	public static void PopulateDeviceInfo(nint outDictionary, System.Collections.Generic.Dictionary<string, object> devInfo)
+	public static void PopulateDeviceInfo(nint device, System.Collections.Generic.Dictionary<string, object> devInfo)
 	{
-		if(outDictionary == System.IntPtr.Zero)
+		if(device == System.IntPtr.Zero)
 			throw new System.ArgumentNullException();
 		
 		if(devInfo == null)
@@ -10,18 +10,18 @@ internal static class HidDeviceInfoBuilder
 
 		// Every property is added with the fallback on, so the dictionary always ends up with all
 		// twelve keys, using empty strings or 0L for missing values.
-		AddStringProperty(outDictionary, devInfo, "Product", HidDictionaryKeys.ProductKey, true);
-		AddStringProperty(outDictionary, devInfo, "Manufacturer", HidDictionaryKeys.ManufacturerKey, true);
-		AddStringProperty(outDictionary, devInfo, "SerialNumber", HidDictionaryKeys.SerialNumberKey, true);
-		AddStringProperty(outDictionary, devInfo, "Transport", HidDictionaryKeys.TransportKey, true);
-		AddNumberProperty(outDictionary, devInfo, "VendorID", HidDictionaryKeys.VendorIdKey, true);
-		AddNumberProperty(outDictionary, devInfo, "ProductID", HidDictionaryKeys.ProductIdKey, true);
-		AddNumberProperty(outDictionary, devInfo, "VersionNumber", HidDictionaryKeys.VersionNumberKey, true);
-		AddNumberProperty(outDictionary, devInfo, "LocationID", HidDictionaryKeys.LocationIdKey, true);
-		AddNumberProperty(outDictionary, devInfo, "PrimaryUsagePage", HidDictionaryKeys.PrimaryUsagePageKey, true);
-		AddNumberProperty(outDictionary, devInfo, "PrimaryUsage", HidDictionaryKeys.PrimaryUsageKey, true);
-		AddNumberProperty(outDictionary, devInfo, "MaxInputReportSize", HidDictionaryKeys.MaxInputReportSizeKey, true);
-		AddNumberProperty(outDictionary, devInfo, "MaxOutputReportSize", HidDictionaryKeys.MaxOutputReportSizeKey, true);
+		AddStringProperty(device, devInfo, "Product", HidDictionaryKeys.ProductKey, true);
+		AddStringProperty(device, devInfo, "Manufacturer", HidDictionaryKeys.ManufacturerKey, true);
+		AddStringProperty(device, devInfo, "SerialNumber", HidDictionaryKeys.SerialNumberKey, true);
+		AddStringProperty(device, devInfo, "Transport", HidDictionaryKeys.TransportKey, true);
+		AddNumberProperty(device, devInfo, "VendorID", HidDictionaryKeys.VendorIdKey, true);
+		AddNumberProperty(device, devInfo, "ProductID", HidDictionaryKeys.ProductIdKey, true);
+		AddNumberProperty(device, devInfo, "VersionNumber", HidDictionaryKeys.VersionNumberKey, true);
+		AddNumberProperty(device, devInfo, "LocationID", HidDictionaryKeys.LocationIdKey, true);
+		AddNumberProperty(device, devInfo, "PrimaryUsagePage", HidDictionaryKeys.PrimaryUsagePageKey, true);
+		AddNumberProperty(device, devInfo, "PrimaryUsage", HidDictionaryKeys.PrimaryUsageKey, true);
+		AddNumberProperty(device, devInfo, "MaxInputReportSize", HidDictionaryKeys.MaxInputReportSizeKey, true);
+		AddNumberProperty(device, devInfo, "MaxOutputReportSize", HidDictionaryKeys.MaxOutputReportSizeKey, true);
 	}
 	public static System.Collections.Generic.List<object> BuildElementList(nint[] elements, bool isTopLevelElementArray)
 	{
@@ -30,16 +30,16 @@ internal static class HidDeviceInfoBuilder
 		if(elements == null)
 			return null;
 
-		System.Collections.Generic.List<object> elementsArr = new System.Collections.Generic.List<object>();
+		System.Collections.Generic.List<object> elementInfos = new System.Collections.Generic.List<object>();
 		for(int i = 0; i < elements.Length; i++) 
 		{ 
 			nint element = elements[i];
 			if(element == System.IntPtr.Zero) 
 				continue;
 		
-			NativeIndex elementID = CoreFoundationNative2.CFGetTypeID(element);
+			NativeIndex typeId = CoreFoundationNative2.CFGetTypeID(element);
 			// Non-element entries are skipped here, before any HID element call is made on them.
-			if((int)elementID != (int)HidNative.IOHIDElementGetTypeID()) 
+			if((int)typeId != (int)HidNative.IOHIDElementGetTypeID()) 
 				continue; // Is not a HID element object.
 		
 			bool hasParent = HidNative.IOHIDElementGetParent(element) != System.IntPtr.Zero;
@@ -52,25 +52,25 @@ internal static class HidDeviceInfoBuilder
 			uint usagePageVal = HidNative.IOHIDElementGetUsagePage(element);
 			uint usageVal = HidNative.IOHIDElementGetUsage(element);
 		
-			var elementArray = new System.Collections.Generic.Dictionary<string, object>();
-			elementArray.Add("UsagePage", usagePageVal);
-			elementArray.Add("Usage", usageVal);
+			var elementInfo = new System.Collections.Generic.Dictionary<string, object>();
+			elementInfo.Add("UsagePage", usagePageVal);
+			elementInfo.Add("Usage", usageVal);
 
 			// Adding elementCookie and element reference to allow for faster retrieval later.
-			elementArray.Add("ElementCookie", HidNative.GetElementCookie(element).Value);
-			elementArray.Add("ElementRefPtr", element);
+			elementInfo.Add("ElementCookie", HidNative.GetElementCookie(element).Value);
+			elementInfo.Add("ElementRefPtr", element);
 
-			elementArray.Add("Name", CfDictionaryHelper.ReadString(HidNative.IOHIDElementGetName(element)));
-			elementArray.Add("HasNullState", HidNative.IOHIDElementHasNullState(element));
-			elementArray.Add("HasPreferredState", HidNative.IOHIDElementHasPreferredState(element));
-			elementArray.Add("IsArray", HidNative.IOHIDElementIsArray(element));
-			elementArray.Add("IsRelative", HidNative.IOHIDElementIsRelative(element));
-			elementArray.Add("IsWrapping", HidNative.IOHIDElementIsWrapping(element));
-			elementArray.Add("ReportSize", HidNative.IOHIDElementGetReportSize(element));
+			elementInfo.Add("Name", CfDictionaryHelper.ReadString(HidNative.IOHIDElementGetName(element)));
+			elementInfo.Add("HasNullState", HidNative.IOHIDElementHasNullState(element));
+			elementInfo.Add("HasPreferredState", HidNative.IOHIDElementHasPreferredState(element));
+			elementInfo.Add("IsArray", HidNative.IOHIDElementIsArray(element));
+			elementInfo.Add("IsRelative", HidNative.IOHIDElementIsRelative(element));
+			elementInfo.Add("IsWrapping", HidNative.IOHIDElementIsWrapping(element));
+			elementInfo.Add("ReportSize", HidNative.IOHIDElementGetReportSize(element));
 			// Logical min and max are stored as 64-bit values, so a 32-bit range such as 0 to
 			// 4294967295 keeps its sign.
-			elementArray.Add("Max", HidNative.IOHIDElementGetLogicalMax(element).AsInt64);
-			elementArray.Add("Min", HidNative.IOHIDElementGetLogicalMin(element).AsInt64);
+			elementInfo.Add("Max", HidNative.IOHIDElementGetLogicalMax(element).AsInt64);
+			elementInfo.Add("Min", HidNative.IOHIDElementGetLogicalMin(element).AsInt64);
 		
 			// Only collections are recursed into, and the recursion depth follows the device's
 			// element tree.
@@ -81,13 +81,13 @@ internal static class HidDeviceInfoBuilder
 				{
 					System.Collections.Generic.List<object> childDicts = BuildElementList(children, false);
 					if(childDicts != null) 
-					{ elementArray.Add("Elements", childDicts); }
+					{ elementInfo.Add("Elements", childDicts); }
 				}
 			}
 
-			elementsArr.Add(elementArray);
+			elementInfos.Add(elementInfo);
 		}
-		return elementsArr;
+		return elementInfos;
 	}
 	public static void AddStringProperty(nint device, System.Collections.Generic.Dictionary<string, object> dictionary, string key, CfString property, bool useEmptyValueOnMissingProperty = false)
 	{
@@ -119,20 +119,20 @@ internal static class HidDeviceInfoBuilder
 		{
 			// The byte size picks the reader, so 8-byte numbers keep their full range and 4-byte
 			// ones are widened; both are stored as long, and any other size throws.
-			long valLong = (long)CoreFoundationNative2.CFNumberGetByteSize(propVal);
+			long byteSize = (long)CoreFoundationNative2.CFNumberGetByteSize(propVal);
 
-			if(valLong == 8)
+			if(byteSize == 8)
 			{
 				long val = CoreFoundationNative2.GetInt64FromCFNumber(propVal);
 				dictionary.Add(key, val);
 			}
-			else if(valLong == 4) 
+			else if(byteSize == 4) 
 			{
 				long val = CoreFoundationNative2.GetInt32FromCFNumber(propVal);
 				dictionary.Add(key, val);
 			}
 			else
-				throw new System.Exception("Unexpected number of bytes in CFNumber: " + valLong);
+				throw new System.Exception("Unexpected number of bytes in CFNumber: " + byteSize);
 		} 
 		else if(useZeroValueOnMissingProperty) 
 		{ dictionary.Add(key, 0L); }

@@ -128,10 +128,10 @@ internal class HidVibrationController : ForceFeedbackDeviceBase, IForceFeedbackD
             float motor1Level = this.ActuatorCount > 0 ? this.motorLevels[0] : 0.0f;
             float motor2Level = this.ActuatorCount > 1 ? this.motorLevels[1] : 0.0f;
 
-            var obj = new MotorPacket(
+            var packet = new MotorPacket(
                 (byte)MathTools.Clamp((int)(motor1Level * 255.0f), 0, 255),
                 (byte)MathTools.Clamp((int)(motor2Level * 255.0f), 0, 255));
-            packetQueue.Enqueue(obj);
+            packetQueue.Enqueue(packet);
         }
 
         // Every send pushes the refresh deadline 1.5 s ahead. CheckRefresh re-sends active levels
@@ -194,11 +194,11 @@ internal class HidVibrationController : ForceFeedbackDeviceBase, IForceFeedbackD
     private unsafe void SendCommand(CommandType command) {
         if(!HasDevice) return;
         lock(this.syncObj) {
-            var obj = (IoControlRequest*)(void*)this.requestBuffer.Pointer;
+            var request = (IoControlRequest*)(void*)this.requestBuffer.Pointer;
             // This is the byte count read from dataBuffer for each command: Arm 1, Pulse 2,
             // WriteByte 1, Refresh 0. dataBuffer holds MotorCount (2) bytes.
-            obj->InputBufferSize = GetInputBufferSize(command);
-            obj->Command = (uint)command;
+            request->InputBufferSize = GetInputBufferSize(command);
+            request->Command = (uint)command;
             // Errors from the escape call are swallowed, so a failed command is silently dropped.
             try {
                 ForceFeedbackNative.FFDeviceEscape(this.deviceHandle, (IntPtr)this.requestBuffer);
