@@ -54,10 +54,6 @@ internal struct ElementCookie
 
     public static bool operator ==(ElementCookie a, ElementCookie b)
     {
-        if (object.ReferenceEquals(a, b))
-        {
-            return true;
-        }
         return (a.cookie == b.cookie);
     }
 
